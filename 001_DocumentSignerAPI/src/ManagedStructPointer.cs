@@ -1,0 +1,67 @@
+using System;
+using System.Runtime.InteropServices;
+
+namespace Document.Signer.API
+{
+	/// <summary>
+	/// Holds a struct either copied to native memory or referenced through a weak GCHandle.
+	/// </summary>
+	public class ManagedStructPointer
+	{
+		private IntPtr data = IntPtr.Zero;
+		private System.Type structType;
+		private bool gcHandle = false;
+		private System.Runtime.InteropServices.GCHandle gc;
+
+		public IntPtr Pointer
+		{
+			// In handle mode this is the handle value, not the object's address, so it can be
+			// turned back only through GCHandle.FromIntPtr.
+			get { return gcHandle ? GCHandle.ToIntPtr(gc) : data; }
+		}
+
+		public object GetStructure()
+		{
+			return gcHandle ? gc.Target : Marshal.PtrToStructure(data, structType);
+		}
+
+		public ManagedStructPointer(byte[] bytes, System.Type structType)
+		{
+			data = Marshal.AllocCoTaskMem(bytes.Length);
+			Marshal.Copy(bytes, 0, data, bytes.Length);
+			this.structType = structType;
+		}
+
+		public ManagedStructPointer(object obj)
+		{
+			this.structType = obj.GetType();
+			data = Marshal.AllocCoTaskMem(Marshal.SizeOf(obj));
+			Marshal.StructureToPtr(obj, data, false);
+		}
+
+		private ManagedStructPointer()
+		{
+
+		}
+
+		public static ManagedStructPointer CreateAsHandle(object obj)
+		{
+			ManagedStructPointer bf = new ManagedStructPointer();
+			bf.gcHandle = true;
+			// A weak handle does not keep obj alive, so Target can become null once no other
+			// reference exists.
+			bf.gc = GCHandle.Alloc(obj, GCHandleType.Weak);
+			return bf;
+		}
+
+		~ManagedStructPointer()
+		{
+			if (!gcHandle)
+			{
+				// Frees memory the marshalled fields point to before releasing the block itself.
+				Marshal.DestroyStructure(data, structType);
+				Marshal.FreeCoTaskMem(data);
+			}
+		}
+	}
+}
