@@ -3,14 +3,9 @@ using System.Windows.Forms;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using Document.Signer.API;
-using Document.Signer.API.Pkcs11;
 using System.Diagnostics;
 using Document.Signer.API.Properties;
 
-using SBCAdES;
-using SBUtils;
-using SBX509;
-using Document.Signer.API.Sign;
 
 namespace Document.Signer.API
 {	

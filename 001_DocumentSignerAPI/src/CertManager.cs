@@ -6,7 +6,6 @@ using System.Runtime.InteropServices;
 using System.Diagnostics;
 using System.IO;
 
-using SBASN1Tree;
 
 namespace Document.Signer.API
 {

@@ -1,4 +1,3 @@
-using SecureBlackbox.PKI;
 
 namespace Document.Signer.API {
     /// <summary>

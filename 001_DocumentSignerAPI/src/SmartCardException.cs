@@ -1,5 +1,4 @@
 using System;
-using SecureBlackbox.PKI;
 
 namespace Document.Signer.API {
     /// <summary>
