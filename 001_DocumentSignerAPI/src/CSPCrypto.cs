@@ -1059,6 +1059,8 @@ namespace Document.Signer.API
 			}
 
 			pkEncodedBuffer.Size = encodedSize;
+			// The returned structure points into this buffer, so it is kept (never freed).
+			GC.SuppressFinalize(pkEncodedBuffer);
 			return pkEncodedBuffer.GetBytes();
 		}
 

@@ -74,7 +74,7 @@ namespace Document.Signer.API
 		internal CardRecognizer()
 		{
 			// The default file sits next to the application, not in the working directory.
-			_atrFile = AppDomain.CurrentDomain.BaseDirectory + "ATR.xml";
+			_atrFile = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ATR.xml");
 			PopulateKnownSmartCards();
 		}
         #endregion // Constructors

@@ -4,7 +4,7 @@ namespace Document.Signer.API
     /// Collects text describing each validator event and keeps the certificates seen; exposed as a
     /// lazily created singleton.
     /// </summary>
-    public class CertificateValidatorLogForm
+    public partial class CertificateValidatorLogForm : System.Windows.Forms.Form
     {
         #region "Singleton pattern"
         private static CertificateValidatorLogForm _Instance = null;
@@ -44,6 +44,7 @@ namespace Document.Signer.API
 
         public CertificateValidatorLogForm()
         {
+            InitializeComponent();
             _CertStorage = new SBCustomCertStorage.TElMemoryCertStorage();
         }
 
@@ -175,6 +176,7 @@ namespace Document.Signer.API
             // Appends with CRLF line ends; the whole log is rebuilt by string concatenation on
             // each line.
             mmLog = mmLog + Tabs + Str + "\r\n";
+            txtLog.Text = mmLog;
         }
 
         /// <summary>
@@ -184,6 +186,7 @@ namespace Document.Signer.API
         public void ClearLog()
         {
             mmLog = "";
+            txtLog.Text = mmLog;
             _CertStorage.Clear();
         }
 

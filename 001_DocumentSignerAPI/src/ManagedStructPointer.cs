@@ -11,6 +11,7 @@ namespace Document.Signer.API
 		private IntPtr data = IntPtr.Zero;
 		private System.Type structType;
 		private bool gcHandle = false;
+		private bool marshalled = false;
 		private System.Runtime.InteropServices.GCHandle gc;
 
 		public IntPtr Pointer
@@ -37,6 +38,7 @@ namespace Document.Signer.API
 			this.structType = obj.GetType();
 			data = Marshal.AllocCoTaskMem(Marshal.SizeOf(obj));
 			Marshal.StructureToPtr(obj, data, false);
+			marshalled = true;
 		}
 
 		private ManagedStructPointer()
@@ -58,8 +60,10 @@ namespace Document.Signer.API
 		{
 			if (!gcHandle)
 			{
-				// Frees memory the marshalled fields point to before releasing the block itself.
-				Marshal.DestroyStructure(data, structType);
+				// Frees memory the marshalled fields point to before releasing the block itself; fields
+				// copied in as bytes point to memory this object does not own.
+				if (marshalled)
+					Marshal.DestroyStructure(data, structType);
 				Marshal.FreeCoTaskMem(data);
 			}
 		}

@@ -122,6 +122,7 @@ namespace Document.Signer.API
                 throw new Exception(Strings.Util_ListCertificates_ExceptionFindObjectsFinal);
             }
 
+            _lib.C_CloseSession(session);
             return certificates;
         }
 

@@ -16,7 +16,6 @@ using SBPublicKeyCrypto;
 using System.Net;
 using SBHTTPSClient;
 using SBHTTPTSPClient;
-using SBTSPClient;
 using SBPKCS11CertStorage;
 using SBPKCS11Base;
 using System.Threading;
@@ -24,7 +23,6 @@ using SBCustomCertStorage;
 using SBPAdES;
 
 
-using SBCryptoProv;
 
 
 using System.Security.Cryptography;
@@ -42,7 +40,6 @@ using SBCRL;
 using SBMessages;
 using SBCertValidator;
 using SBCryptoProvPKCS11;
-using SBXMLAdESIntf;
 
 using X509Certificate2 = System.Security.Cryptography.X509Certificates.X509Certificate2;
 using SBXMLDefs;
@@ -564,6 +561,7 @@ namespace Document.Signer.API.PDF
 
                     TElXMLReferenceList referenceList = new TElXMLReferenceList();
                     referenceList.Add(reference);
+                    signer.References = referenceList;
                }
                 
 
