@@ -129,8 +129,8 @@ namespace Document.Signer.API.Tests
 		public void Login_And_SerialNumber_AnswerFromTheToken()
 		{
 			SignerPdf signer = Signer();
-			Assert.True(signer.Login(_t.Pin));
 			Assert.False(signer.Login("000000"));
+			Assert.True(signer.Login(_t.Pin));
 			Assert.Equal(_t.Env["TOKEN_SERIAL"], signer.SmartCardSerialNumber);
 		}
 
