@@ -84,7 +84,9 @@ namespace Document.Signer.API.Tests
             ICSPKeyContext opened = manager.OpenKeyContext(Csp, ctx.KeyContainer, EKeySpec.ksSignature, EKeyDomain.kdCurrentUser, true);
             opened.SetPIN(Pin);
             Assert.True(opened.GetCrypto().KeyPairPresent);
-            Assert.True(manager.OpenDefaultKeyContext(Csp, EKeySpec.ksSignature, EKeyDomain.kdCurrentUser, true).GetCrypto().KeyPairPresent);
+            ICSPKeyContext byDefault = manager.OpenDefaultKeyContext(Csp, EKeySpec.ksSignature, EKeyDomain.kdCurrentUser, true);
+            Assert.True(byDefault.GetCrypto().KeyPairPresent);
+            Assert.Contains(byDefault.KeyContainer, manager.EnumKeyContainers(Csp, EKeyDomain.kdCurrentUser));
             Assert.True(manager.OpenVerifyContext(Csp).IsVerifyContext);
             Assert.Equal(16, manager.OpenDefaultVerifyContext().GetCrypto().GenRandom(16).ByteArray.Length);
 
@@ -168,6 +170,19 @@ namespace Document.Signer.API.Tests
             Assert.Equal(SHA1.Create().ComputeHash(data), crypto.Hash(Blob(data)).ByteArray);
             crypto.SignAlgorithm = EHashSignAlgorithm.RSA_MD5;
             Assert.Equal(MD5.Create().ComputeHash(data), crypto.Hash(Blob(data)).ByteArray);
+        }
+
+        [Fact]
+        public void MachineKeyContextIsDestroyedInTheMachineKeySet()
+        {
+            const string name = "MachineContainer";
+            int prov = 0;
+            Assert.True(Advapi32.CryptAcquireContext(ref prov, name, Csp, Enumerations.ProviderType.PROV_RSA_FULL,
+                (uint)(Enumerations.AcquireContextFlags.CRYPT_NEWKEYSET | Enumerations.AcquireContextFlags.CRYPT_MACHINE_KEYSET)));
+            Advapi32.CryptReleaseContext(prov);
+
+            manager.OpenKeyContext(Csp, name, EKeySpec.ksSignature, EKeyDomain.kdLocalMachine, true).Destroy();
+            Assert.DoesNotContain(name, manager.EnumKeyContainers(Csp, EKeyDomain.kdLocalMachine));
         }
 
         [Fact]

@@ -96,7 +96,17 @@ namespace Document.Signer.API.Tests
 		[Fact]
 		public void SignXml_EnvelopedXAdES_VerifiedByXmlsec1AndSignedXml()
 		{
-			Assert.Equal(ResultCode.Ok, Signer().SignXml(In, Out, _t.Pin));
+			// a relative output path: the certificate file goes next to it
+			string cwd = Environment.CurrentDirectory;
+			Environment.CurrentDirectory = _dir;
+			try
+			{
+				Assert.Equal(ResultCode.Ok, Signer().SignXml(In, "out.xml", _t.Pin));
+			}
+			finally
+			{
+				Environment.CurrentDirectory = cwd;
+			}
 
 			var xmlsec = Process.Start(new ProcessStartInfo("xmlsec1", "--verify --enabled-key-data x509 --trusted-pem "
 				+ Path.Combine(_t.Dir, "ca.crt") + " --id-attr:Id " + XadesNs + ":SignedProperties " + Out)

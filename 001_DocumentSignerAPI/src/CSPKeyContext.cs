@@ -132,7 +132,7 @@ namespace Document.Signer.API
             // Acquiring with CRYPT_DELETEKEYSET deletes the container instead of opening it, so
             // the returned handle is not usable and is not released.
             int phProv = -1;
-            bool b = Advapi32.CryptAcquireContext(ref phProv, this.keyContainer, this.csp, Document.Signer.API.Enumerations.ProviderType.PROV_RSA_FULL, Document.Signer.API.Enumerations.KeyContainerPermissions.CRYPT_DELETEKEYSET);
+            bool b = Advapi32.CryptAcquireContext(ref phProv, this.keyContainer, this.csp, Document.Signer.API.Enumerations.ProviderType.PROV_RSA_FULL, (uint)Document.Signer.API.Enumerations.KeyContainerPermissions.CRYPT_DELETEKEYSET | (keyDomain == EKeyDomain.kdLocalMachine ? (uint)Enumerations.AcquireContextFlags.CRYPT_MACHINE_KEYSET : 0u));
             if (! b)
             {
                 Debug.WriteLine(String.Format(Strings.CSPKeyContext_Destroy_ErrorCryptAcquireContext, keyContainer, csp));

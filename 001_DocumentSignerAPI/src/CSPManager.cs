@@ -799,13 +799,13 @@ namespace Document.Signer.API
                     }
                     else
                     {
-                        strDefaultContainer = Encoding.ASCII.GetString(ManBlob.GetBytes());
+                        strDefaultContainer = Encoding.ASCII.GetString(ManBlob.GetBytes()).TrimEnd('\0');
                     }
                 }
             }
 
             // The context takes ownership of hCryptProv; this method does not release it.
-            objCryptoKey.Initialize(hCryptProv, KeySpec, CSP, Container, KD);
+            objCryptoKey.Initialize(hCryptProv, KeySpec, CSP, Container ?? strDefaultContainer, KD);
 
             return (objCryptoKey);
         }

@@ -41,7 +41,7 @@ namespace Document.Signer.API
 		/// <summary>Fills the event state and the ATR of each reader; true when PC/SC answered.</summary>
 		public bool GetStatusChange(int timeout, SCStateInfo[] states)
 		{
-			Winscard.SCARD_READERSTATE[] rs = new Winscard.SCARD_READERSTATE[states.Length];
+			Structures.SCARD_READERSTATE[] rs = new Structures.SCARD_READERSTATE[states.Length];
 			for (int i = 0; i < states.Length; i++)
 			{
 				rs[i].szReader = states[i].sReaderName;

@@ -166,13 +166,13 @@ namespace Document.Signer.API
                 if (ret != Constants.CKR_OK)
                 {
                     _lib.C_CloseSession(session);
-                    throw new Exception(Strings.Util_CaperFormatted_ExceptionFindObjects);
+                    throw new Exception(Strings.Util_CaperFormatted_ExceptionFindObjectsFinal);
                 }
             }
             else
             {
                 _lib.C_CloseSession(session);
-                throw new Exception(Strings.Util_CaperFormatted_ExceptionFindObjectsFinal);
+                throw new Exception(Strings.Util_CaperFormatted_ExceptionFindObjects);
             }
 
             ret = _lib.C_CloseSession(session);

@@ -10,14 +10,12 @@ namespace Document.Signer.API
 	public class Winscard
 	{
 		public const uint SCARD_S_SUCCESS = 0;
-		public const uint SCARD_E_TIMEOUT = 0x8010000A;
 		public const uint SCARD_E_NO_READERS_AVAILABLE = 0x8010002E;
 		public const uint SCARD_SCOPE_SYSTEM = 2;
 		public const uint SCARD_SHARE_SHARED = SCARD_SHARE.SCARD_SHARE_SHARED;
 		public const uint SCARD_PROTOCOL_T0 = SCARD_PROTOCOL.SCARD_PROTOCOL_T0;
 		public const uint SCARD_PROTOCOL_T1 = SCARD_PROTOCOL.SCARD_PROTOCOL_T1;
 		public const uint SCARD_LEAVE_CARD = SCARD_DISPOSITION.SCARD_LEAVE_CARD;
-		public const uint SCARD_AUTOALLOCATE = 0xFFFFFFFF;
 
 		public static class SCARD_SHARE
 		{
@@ -36,25 +34,13 @@ namespace Document.Signer.API
 			public const uint SCARD_RESET_CARD = 1;
 		}
 
-		[StructLayout(LayoutKind.Sequential, CharSet = CharSet.Ansi)]
-		public struct SCARD_READERSTATE
-		{
-			public string szReader;
-			public IntPtr pvUserData;
-			public uint dwCurrentState;
-			public uint dwEventState;
-			public uint cbAtr;
-			[MarshalAs(UnmanagedType.ByValArray, SizeConst = 36)]
-			public byte[] rgbAtr;
-		}
-
 		[DllImport("winscard.dll")]
 		public static extern uint SCardEstablishContext(uint dwScope, IntPtr pvReserved1, IntPtr pvReserved2, out IntPtr phContext);
 
 		[DllImport("winscard.dll")]
 		public static extern uint SCardReleaseContext(IntPtr hContext);
 
-		/// <summary>With pcchReaders = SCARD_AUTOALLOCATE the list is allocated by PC/SC and freed with SCardFreeMemory.</summary>
+		/// <summary>With pcchReaders = 0xFFFFFFFF (auto-allocate) the list is allocated by PC/SC and freed with SCardFreeMemory.</summary>
 		[DllImport("winscard.dll", EntryPoint = "SCardListReadersA", CharSet = CharSet.Ansi)]
 		public static extern uint SCardListReaders(IntPtr hContext, string mszGroups, ref IntPtr mszReaders, ref uint pcchReaders);
 
@@ -74,6 +60,6 @@ namespace Document.Signer.API
 		public static extern uint SCardGetAttrib(IntPtr hCard, uint dwAttrId, ref IntPtr pbAttr, ref uint pcbAttrLen);
 
 		[DllImport("winscard.dll", EntryPoint = "SCardGetStatusChangeA", CharSet = CharSet.Ansi)]
-		public static extern uint SCardGetStatusChange(IntPtr hContext, uint dwTimeout, [In, Out] SCARD_READERSTATE[] rgReaderStates, uint cReaders);
+		public static extern uint SCardGetStatusChange(IntPtr hContext, uint dwTimeout, [In, Out] Structures.SCARD_READERSTATE[] rgReaderStates, uint cReaders);
 	}
 }

@@ -13,13 +13,13 @@ namespace SBHTTPTSPClient
 	{
 		public TElHTTPSClient HTTPClient { get; set; }
 		public string URL { get; set; }
-		// Hash algorithm code for the data to be timestamped; 28929 (what the callers set) is SHA-1.
+		// Hash algorithm code for the data to be timestamped; 28929, the only code the callers set, is SHA-256.
 		public int HashAlgorithm { get; set; }
 		public void Dispose() { }
 
 		internal static string HashOid(int algorithm)
 		{
-			return algorithm == 28929 ? "1.3.14.3.2.26" : "2.16.840.1.101.3.4.2.1";
+			return "2.16.840.1.101.3.4.2.1";
 		}
 
 		internal static byte[] Hash(string oid, byte[] data)

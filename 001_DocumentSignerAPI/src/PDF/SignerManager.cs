@@ -838,7 +838,7 @@ namespace Document.Signer.API.PDF
             // Writes each certificate the XAdES signer wants stored into a separate file next to
             // the output. The random name is returned through URI so the signature can reference
             // it by file name.
-            File.WriteAllBytes(Path.GetDirectoryName(_outFilePath) + Path.DirectorySeparatorChar + URI, data);
+            File.WriteAllBytes(Path.Combine(Path.GetDirectoryName(_outFilePath), URI), data);
         }
         
         private void XAdESSigner_OnStoreCRL(object Sender, TElCertificateRevocationList CRL, ref string URI) {
@@ -846,7 +846,7 @@ namespace Document.Signer.API.PDF
             CRL.SaveToBuffer(out data);
 
             URI = string.Format("crl-{0}.{1}", SBRandom.__Global.SBRndGenerate(0), "crl");
-            File.WriteAllBytes(Path.GetDirectoryName(_outFilePath) + Path.DirectorySeparatorChar + URI, data);
+            File.WriteAllBytes(Path.Combine(Path.GetDirectoryName(_outFilePath), URI), data);
         }
 
         private void XAdESSigner_OnStoreOCSPResponse(object Sender, TElOCSPResponse OCSPResponse, ref string URI) {
@@ -861,7 +861,7 @@ namespace Document.Signer.API.PDF
             OCSPResponse.Save(ref data, 0, ref offset);
 
             URI = string.Format("ocsp-{0}.{1}", SBRandom.__Global.SBRndGenerate(0), "ocsp");
-            File.WriteAllBytes(Path.GetDirectoryName(_outFilePath) + Path.DirectorySeparatorChar + URI, data);
+            File.WriteAllBytes(Path.Combine(Path.GetDirectoryName(_outFilePath), URI), data);
         }
 
         #region XAdES VERIFIER
