@@ -9,17 +9,25 @@ using Xunit;
 
 namespace Document.Signer.API.Tests
 {
-	/// <summary>pcscd with the virtual readers and a card presenting the Gemalto ATR of ATR.xml, run by stubs/pcsc.sh.</summary>
+	/// <summary>pcscd with the virtual readers and a card in the first, run by stubs/pcsc.sh; by default the card
+	/// presents the Gemalto ATR of ATR.xml.</summary>
 	public class PcscFixture : IDisposable
 	{
 		public const string Reader = "Virtual PCD 00 00", EmptyReader = "Virtual PCD 00 01";
 		public readonly string Atr, Root, RunDir;
 
-		public PcscFixture()
+		public PcscFixture() : this(GemaltoAtr()) { }
+
+		private static string GemaltoAtr()
 		{
 			var atrXml = new XmlDocument();
 			atrXml.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ATR.xml"));
-			Atr = atrXml.SelectSingleNode("//SmartCard[@cardType='Gemalto']/ATR").InnerText;
+			return atrXml.SelectSingleNode("//SmartCard[@cardType='Gemalto']/ATR").InnerText;
+		}
+
+		internal PcscFixture(string atr)
+		{
+			Atr = atr;
 			Root = AppDomain.CurrentDomain.BaseDirectory;
 			while (!File.Exists(Path.Combine(Root, "stubs", "pcsc.sh")))
 				Root = Path.GetDirectoryName(Root.TrimEnd('/'));
@@ -115,6 +123,7 @@ namespace Document.Signer.API.Tests
 			Assert.Equal(_f.Atr, reader.SmartCard.ReadATR());
 			Assert.IsType<GemaltoSmartCard>(reader.SmartCard.CardType);
 			Assert.True(detector.AnyCardIn);
+			Assert.Equal(1, detector.CardCount);
 
 			SmartCardReader empty = detector.Reader(PcscFixture.EmptyReader);
 			Assert.Equal(ESmartCardReaderState.CardOut, empty.ReaderState);
@@ -126,6 +135,7 @@ namespace Document.Signer.API.Tests
 				detector.Notifier.CheckReaders();
 				Assert.Equal(ESmartCardReaderState.CardOut, detector.Reader(PcscFixture.Reader).ReaderState);
 				Assert.False(detector.AnyCardIn);
+				Assert.Equal(0, detector.CardCount);
 			}
 			finally
 			{

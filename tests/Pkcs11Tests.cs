@@ -10,7 +10,8 @@ using Xunit;
 
 namespace Document.Signer.API.Tests
 {
-	/// <summary>A SoftHSM2 token made by stubs/token.sh in a temp folder, reached through the card module stand-in.</summary>
+	/// <summary>A SoftHSM2 token made by stubs/token.sh in a temp folder, reached through the card module stand-in,
+	/// with its card in the reader of Pcsc.</summary>
 	public class TokenFixture : IDisposable
 	{
 		public const string Reader = "Virtual PCD 00 00";
@@ -19,6 +20,7 @@ namespace Document.Signer.API.Tests
 		public static readonly byte[] Atr = {
 			0x3B, 0xF8, 0x13, 0x00, 0x00, 0x81, 0x31, 0xFE, 0x45, 0x4E, 0x53, 0x54, 0x4A, 0x41, 0x56, 0x41, 0x31, 0x84 };
 		public readonly string Dir, Root;
+		public readonly PcscFixture Pcsc = new PcscFixture(SCUtil.FromByteArray(Atr));
 		public readonly Dictionary<string, string> Env = new Dictionary<string, string>();
 
 		public TokenFixture()
@@ -63,6 +65,7 @@ namespace Document.Signer.API.Tests
 		{
 			// the next user of SoftHSM2 in this process initialises it with its own token folder
 			PKCS11Template.FreeResources();
+			Pcsc.Dispose();
 			Directory.Delete(Dir, true);
 		}
 	}
@@ -178,6 +181,15 @@ namespace Document.Signer.API.Tests
 			Assert.Throws<Exception>(() => manager.Login(_t.Pin));
 			Assert.Throws<Exception>(() => manager.OpenSession("No Such Reader 01"));
 			Assert.False(manager.SessionOpen);
+			_t.Pcsc.CardOut();
+			try
+			{
+				Assert.Empty(manager.EnumCardReaders(true));
+			}
+			finally
+			{
+				_t.Pcsc.CardIn();
+			}
 
 			manager.OpenSession(TokenFixture.Reader);
 			Assert.Throws<Exception>(() => manager.Login("123"));
@@ -202,8 +214,6 @@ namespace Document.Signer.API.Tests
 		[Fact]
 		public void GetLoginInfos_GivesTheTokensCertificateForTheReaderHoldingTheCard()
 		{
-			string run = Path.Combine(_t.Dir, "pcsc");
-			_t.Run("bash", "stubs/pcsc.sh start " + run + " " + SCUtil.FromByteArray(TokenFixture.Atr));
 			var viewer = new SmartCardViewer();
 			try
 			{
@@ -231,7 +241,6 @@ namespace Document.Signer.API.Tests
 			finally
 			{
 				viewer.Stop();
-				_t.Run("bash", "stubs/pcsc.sh stop " + run);
 			}
 		}
 	}

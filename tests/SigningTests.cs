@@ -107,14 +107,25 @@ namespace Document.Signer.API.Tests
 			Assert.Equal(ResultCode.Login_Exception, Signer().Sign(In, Out, "000000", true, true));
 			Assert.Equal(ResultCode.OpenSession_Exception, Signer(reader: "No Such Reader").Sign(In, Out, _t.Pin, true, true));
 			Assert.Equal(ResultCode.OpenStorage_Exception, Signer(library: "noSuchModule.dll").Sign(In, Out, _t.Pin, true, true));
+			_t.Pcsc.CardOut();
+			try
+			{
+				Assert.Equal(ResultCode.OpenSession_Exception, Signer().Sign(In, Out, _t.Pin, true, true));
+			}
+			finally
+			{
+				_t.Pcsc.CardIn();
+			}
 			Assert.False(File.Exists(Out));
 		}
 
 		[Fact]
-		public void Sign_LockedPin_GivesPinLocked()
+		public void Sign_LockedPin_GivesPinLocked_AlsoAfterOtherProcesses()
 		{
+			// each wrong PIN in a process of its own, as a program run three times
+			string signFile = Path.Combine(_t.Root, "examples/SignFile/bin/Release/net48/SignFile.exe");
 			for (int i = 0; i < 3; i++)
-				Signer().Sign(In, Out, "000000", true, true);
+				Assert.Contains("Login_Exception", Tool("mono", signFile + " " + TokenFixture.Library + " \"" + TokenFixture.Reader + "\" 000000 " + In + " " + Out + " pdf"));
 			try
 			{
 				Assert.Equal(ResultCode.PIN_Locked, Signer().Sign(In, Out, _t.Pin, true, true));

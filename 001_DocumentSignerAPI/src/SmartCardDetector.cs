@@ -69,7 +69,7 @@ namespace Document.Signer.API
                     for (int i = 0; i < _readers.Count; i++)
                     {
                         //check if a smart card is attached
-                        if (this[i].SmartCard != null) cardCount++;
+                        if (this[i].ReaderState == ESmartCardReaderState.CardIn) cardCount++;
                     }
                 }
                 catch

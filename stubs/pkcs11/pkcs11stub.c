@@ -6,11 +6,17 @@
  *   PKCS11_STUB_MODULE  module that does the work (default /usr/lib/softhsm/libsofthsm2.so)
  *   PKCS11_STUB_READER  slot description = PC/SC reader name of the card, as a card's module reports its reader
  *                       (default "Virtual PCD 00 00")
- * A slot is listed only when its token is initialised: SoftHSM2's spare empty slot is no card. */
+ * A slot is listed only when its token is initialised: SoftHSM2's spare empty slot is no card.
+ * Like a card's module, it has a token only while pcscd reports a card in that reader: put the card in first
+ * (stubs/pcsc.sh start RUNDIR ATRHEX). With no card (or no pcscd) C_GetSlotList(CK_TRUE) leaves the slot
+ * out, C_GetSlotInfo clears CKF_TOKEN_PRESENT and C_GetTokenInfo, C_InitToken and C_OpenSession give
+ * CKR_TOKEN_NOT_PRESENT. */
 #include <dlfcn.h>
 #include <stdint.h>
+#include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
+#include <PCSC/pcsclite.h>
 
 typedef unsigned long UL;	/* SoftHSM2's CK_ULONG */
 typedef uint32_t U32;		/* the project's CK_ULONG */
@@ -30,6 +36,8 @@ typedef struct { void *f[4]; UL flags; void *reserved; } INIT64;
 #define CKR_GENERAL_ERROR 5
 #define CKR_HOST_MEMORY 2
 #define CKR_BUFFER_TOO_SMALL 0x150
+#define CKR_TOKEN_NOT_PRESENT 0xE0
+#define CKF_TOKEN_PRESENT 1
 #define CKF_TOKEN_INITIALIZED 0x400
 
 static void *lib;
@@ -46,6 +54,28 @@ static void *next_fn(const char *name)
 
 /* declares `next`, SoftHSM2's function of the same name */
 #define NEXT(name, ...) UL (*next)(__VA_ARGS__) = next_fn(#name); if (!next) return CKR_GENERAL_ERROR
+
+static const char *reader(void)
+{
+	const char *r = getenv("PKCS11_STUB_READER");
+	return r && *r ? r : "Virtual PCD 00 00";
+}
+
+/* 1 while pcscd reports a card in the reader; pcsc-lite is reached through its own handle, as in winscard.c */
+static int card_in(void)
+{
+	static void *pcsc;
+	if (!pcsc && !(pcsc = dlopen("libpcsclite.so.1", RTLD_NOW | RTLD_LOCAL))) return 0;
+	LONG (*establish)(DWORD, const void *, const void *, SCARDCONTEXT *) = dlsym(pcsc, "SCardEstablishContext");
+	LONG (*status)(SCARDCONTEXT, DWORD, SCARD_READERSTATE *, DWORD) = dlsym(pcsc, "SCardGetStatusChange");
+	LONG (*release)(SCARDCONTEXT) = dlsym(pcsc, "SCardReleaseContext");
+	SCARDCONTEXT cx;
+	SCARD_READERSTATE rs = { .szReader = reader(), .dwCurrentState = SCARD_STATE_UNAWARE };
+	if (!establish || !status || !release || establish(SCARD_SCOPE_SYSTEM, NULL, NULL, &cx) != SCARD_S_SUCCESS) return 0;
+	LONG rv = status(cx, 0, &rs, 1);
+	release(cx);
+	return rv == SCARD_S_SUCCESS && (rs.dwEventState & SCARD_STATE_PRESENT);
+}
 
 static U32 to32(UL v) { return v > 0xFFFFFFFFul ? 0xFFFFFFFFu : (U32)v; }	/* CK_UNAVAILABLE_INFORMATION stays itself */
 
@@ -103,6 +133,7 @@ int32_t C_GetSlotList(uint8_t present, U32 *list, U32 *count)
 	UL (*info)(UL, TOK64 *) = next_fn("C_GetTokenInfo");
 	UL n = 0, k = 0;
 	if (!info) return CKR_GENERAL_ERROR;
+	if (present && !card_in()) { *count = 0; return 0; }
 	int32_t rv = next(present, NULL, &n);
 	if (rv) return rv;
 	UL *all = calloc(n + 1, sizeof *all);
@@ -126,57 +157,87 @@ int32_t C_GetSlotInfo(U32 slot, SLOT32 *p)
 	SLOT64 s;
 	int32_t rv = next(slot, &s);
 	if (rv) return rv;
-	const char *r = getenv("PKCS11_STUB_READER");
-	if (!r || !*r) r = "Virtual PCD 00 00";
+	const char *r = reader();
 	size_t l = strlen(r) < 64 ? strlen(r) : 64;
 	memset(p->desc, ' ', 64);
 	memcpy(p->desc, r, l);
 	memcpy(p->man, s.man, 32);
-	p->flags = to32(s.flags);
+	p->flags = to32(s.flags) & (card_in() ? ~0u : ~(U32)CKF_TOKEN_PRESENT);
 	memcpy(p->hw, s.hw, 2); memcpy(p->fw, s.fw, 2);
 	return 0;
 }
 
-/* A card locks its user PIN after 3 wrong entries in a row (SoftHSM2 never does): counted per slot here,
- * reset by the right PIN or by a new PIN from the SO (C_InitPIN); C_GetTokenInfo reports the state. */
-static struct { UL slot; int fails; } tries[8];
-
-static int *fails_of_slot(UL slot)
+/* A card locks its user PIN after 3 wrong entries in a row (SoftHSM2 never does). The count is kept with the
+ * token, in <tokendir>/<serial number>.pin-fails beside SoftHSM2's token folders, so that a new load of the
+ * module and a new process see it; the right PIN or a new PIN from the SO (C_InitPIN) resets it.
+ * C_GetTokenInfo reports the state. */
+static int fails_file(UL slot, char *path, size_t size)
 {
-	for (int i = 0; i < 8; i++)
-		if (tries[i].slot == slot + 1 || !tries[i].slot) { tries[i].slot = slot + 1; return &tries[i].fails; }
-	static int spare;
-	return &spare;
+	UL (*info)(UL, TOK64 *) = next_fn("C_GetTokenInfo");
+	const char *conf = getenv("SOFTHSM2_CONF");
+	char line[1024], dir[1024] = "";
+	TOK64 t;
+	if (!info || info(slot, &t)) return 0;
+	FILE *f = fopen(conf && *conf ? conf : "/etc/softhsm/softhsm2.conf", "r");
+	while (f && fgets(line, sizeof line, f))
+		if (sscanf(line, " directories.tokendir = %1023[^\r\n]", dir) == 1) break;
+	if (f) fclose(f);
+	size_t d = strlen(dir), n = 16;
+	while (d && dir[d - 1] == ' ') dir[--d] = 0;
+	while (n && t.serial[n - 1] == ' ') n--;
+	return d && snprintf(path, size, "%s/%.*s.pin-fails", dir, (int)n, t.serial) < (int)size;
 }
 
-static int *fails_of(U32 h)
+static int get_fails(UL slot)
+{
+	char path[1200];
+	int fails = 0;
+	FILE *f = fails_file(slot, path, sizeof path) ? fopen(path, "r") : NULL;
+	if (f && fscanf(f, "%d", &fails) != 1) fails = 0;
+	if (f) fclose(f);
+	return fails;
+}
+
+static void set_fails(UL slot, int fails)
+{
+	char path[1200];
+	FILE *f = fails_file(slot, path, sizeof path) ? fopen(path, "w") : NULL;
+	if (f) fprintf(f, "%d\n", fails), fclose(f);
+}
+
+static UL slot_of(U32 h)
 {
 	UL (*info)(UL, SES64 *) = next_fn("C_GetSessionInfo");
 	SES64 s;
-	return fails_of_slot(info && !info(h, &s) ? s.slot : (UL)-1);
+	return info && !info(h, &s) ? s.slot : (UL)-1;
 }
 
 int32_t C_GetTokenInfo(U32 slot, TOK32 *p)
 {
 	NEXT(C_GetTokenInfo, UL, TOK64 *);
 	TOK64 t;
+	if (!card_in()) return CKR_TOKEN_NOT_PRESENT;
 	int32_t rv = next(slot, &t);
 	if (rv) return rv;
 	memcpy(p->label, t.label, 96);	/* label, manufacturerID, model, serialNumber */
 	p->flags = to32(t.flags);
-	int fails = *fails_of_slot(slot);
+	int fails = get_fails(slot);
 	if (fails >= 2) p->flags |= fails >= 3 ? 0x40000 : 0x20000;	/* CKF_USER_PIN_LOCKED, _FINAL_TRY */
 	for (int i = 0; i < 10; i++) p->n[i] = to32(t.n[i]);
 	memcpy(p->hw, t.hw, 2); memcpy(p->fw, t.fw, 2); memcpy(p->utc, t.utc, 16);
 	return 0;
 }
 
-int32_t C_InitToken(U32 slot, uint8_t *pin, U32 len, uint8_t *label) { NEXT(C_InitToken, UL, uint8_t *, UL, uint8_t *); return next(slot, pin, len, label); }
+int32_t C_InitToken(U32 slot, uint8_t *pin, U32 len, uint8_t *label)
+{
+	NEXT(C_InitToken, UL, uint8_t *, UL, uint8_t *);
+	return card_in() ? next(slot, pin, len, label) : CKR_TOKEN_NOT_PRESENT;
+}
 int32_t C_InitPIN(U32 h, uint8_t *pin, U32 len)
 {
 	NEXT(C_InitPIN, UL, uint8_t *, UL);
 	int32_t rv = next(h, pin, len);
-	if (!rv) *fails_of(h) = 0;
+	if (!rv) set_fails(slot_of(h), 0);
 	return rv;
 }
 int32_t C_SetPIN(U32 h, uint8_t *o, U32 ol, uint8_t *n, U32 nl) { NEXT(C_SetPIN, UL, uint8_t *, UL, uint8_t *, UL); return next(h, o, ol, n, nl); }
@@ -186,6 +247,7 @@ int32_t C_OpenSession(U32 slot, U32 flags, void *app, U32 notify, U32 *ph)
 {
 	NEXT(C_OpenSession, UL, UL, void *, void *, UL *);
 	UL h = 0;
+	if (!card_in()) return CKR_TOKEN_NOT_PRESENT;
 	int32_t rv = next(slot, flags, app, NULL, &h);
 	if (!rv) *ph = to32(h);
 	return rv;
@@ -196,10 +258,11 @@ int32_t C_CloseAllSessions(U32 slot) { NEXT(C_CloseAllSessions, UL); return next
 int32_t C_Login(U32 h, U32 user, uint8_t *pin, U32 len)
 {
 	NEXT(C_Login, UL, UL, uint8_t *, UL);
-	int *fails = fails_of(h);
-	if (user == 1 && *fails >= 3) return 0xA4;	/* CKR_PIN_LOCKED */
+	UL slot = slot_of(h);
+	int fails = user == 1 ? get_fails(slot) : 0;
+	if (fails >= 3) return 0xA4;	/* CKR_PIN_LOCKED */
 	int32_t rv = next(h, user, pin, len);
-	if (user == 1) *fails = rv == 0xA0 ? *fails + 1 : rv ? *fails : 0;	/* CKR_PIN_INCORRECT */
+	if (user == 1 && (rv == 0xA0 || (!rv && fails))) set_fails(slot, rv ? fails + 1 : 0);	/* CKR_PIN_INCORRECT */
 	return rv;
 }
 int32_t C_Logout(U32 h) { NEXT(C_Logout, UL); return next(h); }
