@@ -29,8 +29,9 @@ namespace Document.Signer.API.Tests
 			while (!File.Exists(Path.Combine(Root, "stubs", "token.sh")))
 				Root = Path.GetDirectoryName(Root.TrimEnd('/'));
 			Dir = Path.Combine(Path.GetTempPath(), "token-" + Guid.NewGuid().ToString("N"));
-			// "dp" labels the keys of a Caper-formatted card
-			Run("env", "KEY_LABEL=dp bash stubs/token.sh " + Dir);
+			// "dp" labels the keys of a Caper-formatted card; the card's CryptoAPI container is that of the RS ID card's CSP
+			Environment.SetEnvironmentVariable("CRYPTOAPI_KEYS", Path.Combine(Dir, "capi"));
+			Run("env", "KEY_LABEL=dp \"CRYPTOAPI_CSP=" + new RSIdSmartCard().CSP + "\" bash stubs/token.sh " + Dir);
 			foreach (string line in File.ReadAllLines(Path.Combine(Dir, "token.env")))
 				Env[line.Substring(0, line.IndexOf('='))] = line.Substring(line.IndexOf('=') + 1);
 			Environment.SetEnvironmentVariable("SOFTHSM2_CONF", Env["SOFTHSM2_CONF"]);

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
@@ -99,6 +100,32 @@ namespace Document.Signer.API.Tests
 
 			Tool("openssl", "x509 -in " + Path.Combine(_t.Dir, "cert.pem") + " -pubkey -noout -out " + pub);
 			Assert.Contains("Verified OK", Tool("openssl", "dgst -sha256 -verify " + pub + " -signature " + sig + " " + In));
+		}
+
+		[Fact]
+		public void Sign_RsIdCard_SignsWithTheCertificateRegisteredInMy()
+		{
+			var cert = new X509Certificate2(Path.Combine(_t.Dir, "cert.der"));
+			new CSPManager().RegisterCertificate(new RSIdSmartCard().CSP, _t.Pin);
+			var my = new X509Store("MY", StoreLocation.CurrentUser);
+			my.Open(OpenFlags.ReadWrite);
+			try
+			{
+				Assert.Contains(cert, my.Certificates.Cast<X509Certificate2>());
+				string library = new RSIdSmartCard().SmartCardLibrary;
+				Assert.Equal(ResultCode.Signing_Failed, new SignerPdf(library, TokenFixture.Reader, null) { CurrentCertificate = cert }.Sign(In, Out, "000000", true, true));
+				Assert.False(File.Exists(Out));
+
+				Assert.Equal(ResultCode.Ok, new SignerPdf(library, TokenFixture.Reader, null) { CurrentCertificate = cert }.Sign(In, Out, _t.Pin, true, true));
+				string report = Tool("pdfsig", Out);
+				Assert.Contains("Signature is Valid.", report);
+				Assert.Contains("CN=Test Signer", report);
+			}
+			finally
+			{
+				my.Remove(cert);
+				my.Close();
+			}
 		}
 
 		[Fact]

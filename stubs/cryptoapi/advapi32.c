@@ -573,7 +573,11 @@ BOOL CryptGenRandom(HANDLE32 h, DWORD len, BYTE *pb)
 
 /* ---- hashes and signatures ---- */
 
-static const char *md_name(ALG_ID a) { return a == CALG_MD5 ? "MD5" : a == CALG_SHA ? "SHA1" : a == CALG_MD2 ? "MD2" : NULL; }
+static const char *md_name(ALG_ID a)
+{
+	return a == CALG_MD5 ? "MD5" : a == CALG_SHA ? "SHA1" : a == CALG_MD2 ? "MD2" : a == CALG_SHA_256 ? "SHA256"
+		: a == CALG_SHA_384 ? "SHA384" : a == CALG_SHA_512 ? "SHA512" : NULL;
+}
 
 BOOL CryptCreateHash(HANDLE32 h, ALG_ID alg, HANDLE32 hKey, DWORD flags, HANDLE32 *phHash)
 {
@@ -602,6 +606,17 @@ BOOL CryptGetHashParam(HANDLE32 h, DWORD param, BYTE *pb, DWORD *pcb, DWORD flag
 	if (!x) return fail(NTE_BAD_HASH);
 	if (param != HP_HASHVAL) return fail(NTE_BAD_TYPE);
 	finish(x); return put_bytes(x->v, x->vlen, pb, pcb);
+}
+
+/* HP_HASHVAL: a hash value computed elsewhere (of the algorithm's length), to be signed as it is. */
+BOOL CryptSetHashParam(HANDLE32 h, DWORD param, const BYTE *pb, DWORD flags)
+{
+	LOCK hash_t *x = geth(h, K_HASH);
+	if (!x) return fail(NTE_BAD_HASH);
+	if (param != HP_HASHVAL) return fail(NTE_BAD_TYPE);
+	if (!pb) return fail(ERROR_INVALID_PARAMETER);
+	x->vlen = EVP_MD_CTX_get_size(x->md); memcpy(x->v, pb, x->vlen); x->done = 1;
+	return 1;
 }
 
 BOOL CryptDestroyHash(HANDLE32 h)

@@ -16,6 +16,9 @@ typedef int HANDLE32;
 #define CALG_MD2 0x8001
 #define CALG_MD5 0x8003
 #define CALG_SHA 0x8004
+#define CALG_SHA_256 0x800C
+#define CALG_SHA_384 0x800D
+#define CALG_SHA_512 0x800E
 #define CALG_RSA_SIGN 0x2400
 #define CALG_RSA_KEYX 0xA400
 #define CALG_DES 0x6601

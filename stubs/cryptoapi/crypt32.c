@@ -3,8 +3,9 @@
    export/import through advapi32, certificate contexts with the key provider info property, and
    the system stores kept where Mono's X509Store keeps them (current user:
    ${XDG_CONFIG_HOME:-$HOME/.config}/.mono/certs/<NAME>/, local machine: /usr/share/.mono/certs/<NAME>/),
-   each certificate in a DER file named as Mono names it. */
+   each certificate in a DER file named as Mono names it, its key provider property beside it. */
 #define _GNU_SOURCE
+#include <dirent.h>
 #include <limits.h>
 #include <pthread.h>
 #include <stdio.h>
@@ -12,6 +13,7 @@
 #include <string.h>
 #include <sys/stat.h>
 #include <time.h>
+#include <unistd.h>
 #include <openssl/evp.h>
 #include <openssl/objects.h>
 #include <openssl/x509.h>
@@ -266,16 +268,23 @@ void *CertCreateCertificateContext(DWORD enc, const BYTE *pb, DWORD cb)
 	X509_free(x); return new_ctx(pb, cb, NULL);
 }
 
+static void free_ctx(cctx_t *x)
+{
+	for (cctx_t **p = &ctxs; *p; p = &(*p)->next) if (*p == x) { *p = x->next; break; }
+	store_t *st = x->c.hCertStore;
+	if (st) { st->refs--; drop_store(st); }
+	free(x->c.pbCertEncoded); free(x->prov); free(x);
+}
+
 BOOL CertFreeCertificateContext(void *c)
 {
 	LOCK cctx_t *x = find_ctx(c);
 	if (!c) return 1;
 	if (!x) return fail(E_INVALIDARG);
-	for (cctx_t **p = &ctxs; *p; p = &(*p)->next) if (*p == x) { *p = x->next; break; }
-	store_t *st = x->c.hCertStore;
-	if (st) { st->refs--; drop_store(st); }
-	free(x->c.pbCertEncoded); free(x->prov); free(x); return 1;
+	free_ctx(x); return 1;
 }
+
+static int mono_name(const BYTE *pb, DWORD cb, char *name);
 
 static size_t u16len(const uint16_t *s) { size_t n = 0; if (s) while (s[n]) n++; return n; }
 
@@ -290,15 +299,49 @@ static KEY_PROV_INFO *copy_prov(const KEY_PROV_INFO *k, BYTE *dst, size_t *need)
 	return o;
 }
 
+/* A certificate's key provider property in a system store: <certificate file less .cer>.keyprov beside it,
+   holding the key spec, provider type and flags (DWORDs), then the container and provider names (UTF-16, each
+   with its NUL). */
+static void prov_path(char *path, const store_t *st, const char *name)
+{
+	snprintf(path, PATH_MAX, "%s/%.*s.keyprov", st->dir, (int)strlen(name) - 4, name);
+}
+
+static void put16(FILE *f, const uint16_t *s) { static const uint16_t none; fwrite(s ? s : &none, 2, u16len(s) + 1, f); }
+
+static void save_prov(const char *path, const KEY_PROV_INFO *k)
+{
+	FILE *f = k ? fopen(path, "wb") : NULL;
+	if (!k) { unlink(path); return; }
+	if (!f) return;
+	DWORD h[3] = { k->dwKeySpec, k->dwProvType, k->dwFlags };
+	fwrite(h, 4, 3, f); put16(f, k->pwszContainerName); put16(f, k->pwszProvName); fclose(f);
+}
+
+static KEY_PROV_INFO *load_prov(const char *path)
+{
+	FILE *f = fopen(path, "rb"); uint16_t b[1024]; DWORD h[3]; size_t n = 0, need;
+	if (!f) return NULL;
+	if (fread(h, 4, 3, f) == 3) n = fread(b, 2, 1023, f);
+	fclose(f); b[n] = 0;
+	size_t c = u16len(b);
+	if (c + 1 >= n) return NULL;
+	KEY_PROV_INFO k = { b, b + c + 1, h[1], h[2], 0, NULL, h[0] };
+	copy_prov(&k, NULL, &need);
+	return copy_prov(&k, malloc(need), &need);
+}
+
 BOOL CertSetCertificateContextProperty(void *c, DWORD prop, DWORD flags, const void *pv)
 {
 	LOCK cctx_t *x = find_ctx(c);
 	if (!x) return fail(E_INVALIDARG);
 	if (prop != CERT_KEY_PROV_INFO_PROP_ID) return fail(E_INVALIDARG);
 	free(x->prov); x->prov = NULL;
-	if (!pv) return 1;
-	size_t n; copy_prov(pv, NULL, &n);
-	x->prov = copy_prov(pv, malloc(n), &n); return 1;
+	size_t n; char name[512], path[PATH_MAX];
+	if (pv) copy_prov(pv, NULL, &n), x->prov = copy_prov(pv, malloc(n), &n);
+	if (x->c.hCertStore && mono_name(x->c.pbCertEncoded, x->c.cbCertEncoded, name))
+		prov_path(path, x->c.hCertStore, name), save_prov(path, x->prov);
+	return 1;
 }
 
 BOOL CertGetCertificateContextProperty(void *c, DWORD prop, void *pv, DWORD *pcb)
@@ -381,6 +424,7 @@ static BOOL add(store_t *st, const BYTE *pb, DWORD cb, DWORD disp, cctx_t *from,
 		if (!f) return fail(E_ACCESSDENIED);
 		int ok = fwrite(pb, 1, cb, f) == cb; fclose(f);
 		if (!ok) return fail(E_ACCESSDENIED);
+		prov_path(path, st, name); save_prov(path, from ? from->prov : NULL);
 	}
 	if (pp) {
 		cctx_t *x = new_ctx(pb, cb, st); size_t n;
@@ -400,4 +444,36 @@ BOOL CertAddCertificateContextToStore(void *s, void *c, DWORD disp, void **pp)
 	LOCK cctx_t *x = find_ctx(c);
 	if (!x) return fail(E_INVALIDARG);
 	return add(find_store(s), x->c.pbCertEncoded, x->c.cbCertEncoded, disp, x, pp);
+}
+
+static int by_name(const struct dirent **a, const struct dirent **b) { return strcmp((*a)->d_name, (*b)->d_name); }
+static int is_cer(const struct dirent *e) { size_t n = strlen(e->d_name); return n > 4 && !strcmp(e->d_name + n - 4, ".cer"); }
+
+/* The store's certificates in file name order, each with its key provider property; prev (freed here) is the
+   one the last call gave. */
+void *CertEnumCertificatesInStore(void *s, void *prev)
+{
+	LOCK store_t *st = find_store(s); cctx_t *p = find_ctx(prev), *r = NULL;
+	char after[512] = "", path[PATH_MAX]; struct dirent **list;
+	if (!st) { fail(ERROR_INVALID_HANDLE); return NULL; }
+	if (p) { mono_name(p->c.pbCertEncoded, p->c.cbCertEncoded, after); free_ctx(p); }
+	int n = scandir(st->dir, &list, is_cer, by_name);
+	for (int i = 0; i < n; i++) {
+		FILE *f = NULL;
+		if (!r && strcmp(list[i]->d_name, after) > 0) {
+			snprintf(path, sizeof path, "%s/%s", st->dir, list[i]->d_name);
+			f = fopen(path, "rb");
+		}
+		if (f) {
+			fseek(f, 0, SEEK_END); long len = ftell(f); rewind(f);
+			BYTE *b = malloc(len + 1);
+			if (fread(b, 1, len, f) == (size_t)len) r = new_ctx(b, len, st);
+			free(b); fclose(f);
+			if (r) prov_path(path, st, list[i]->d_name), r->prov = load_prov(path);
+		}
+		free(list[i]);
+	}
+	if (n >= 0) free(list);
+	if (!r) fail(CRYPT_E_NOT_FOUND);
+	return r;
 }
