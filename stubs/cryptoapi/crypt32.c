@@ -311,8 +311,8 @@ static void put16(FILE *f, const uint16_t *s) { static const uint16_t none; fwri
 
 static void save_prov(const char *path, const KEY_PROV_INFO *k)
 {
-	FILE *f = k ? fopen(path, "wb") : NULL;
 	if (!k) { unlink(path); return; }
+	FILE *f = fopen(path, "wb");
 	if (!f) return;
 	DWORD h[3] = { k->dwKeySpec, k->dwProvType, k->dwFlags };
 	fwrite(h, 4, 3, f); put16(f, k->pwszContainerName); put16(f, k->pwszProvName); fclose(f);
@@ -459,11 +459,8 @@ void *CertEnumCertificatesInStore(void *s, void *prev)
 	if (p) { mono_name(p->c.pbCertEncoded, p->c.cbCertEncoded, after); free_ctx(p); }
 	int n = scandir(st->dir, &list, is_cer, by_name);
 	for (int i = 0; i < n; i++) {
-		FILE *f = NULL;
-		if (!r && strcmp(list[i]->d_name, after) > 0) {
-			snprintf(path, sizeof path, "%s/%s", st->dir, list[i]->d_name);
-			f = fopen(path, "rb");
-		}
+		snprintf(path, sizeof path, "%s/%s", st->dir, list[i]->d_name);
+		FILE *f = !r && strcmp(list[i]->d_name, after) > 0 ? fopen(path, "rb") : NULL;
 		if (f) {
 			fseek(f, 0, SEEK_END); long len = ftell(f); rewind(f);
 			BYTE *b = malloc(len + 1);
