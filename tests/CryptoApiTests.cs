@@ -22,7 +22,16 @@ namespace Document.Signer.API.Tests
         public readonly string Keys = Path.Combine(Path.GetTempPath(), "capi-" + Guid.NewGuid().ToString("N"));
         public readonly List<X509Certificate2> Added = new List<X509Certificate2>();
 
-        public CryptoApiFixture() { Environment.SetEnvironmentVariable("CRYPTOAPI_KEYS", Keys); }
+        public CryptoApiFixture()
+        {
+            Environment.SetEnvironmentVariable("CRYPTOAPI_KEYS", Keys);
+            // A container whose short name comes before the longer generated ones (with a key, as it is the default).
+            int prov = 0, key = 0;
+            Advapi32.CryptAcquireContext(ref prov, "A", Csp, Enumerations.ProviderType.PROV_RSA_FULL, (uint)Enumerations.AcquireContextFlags.CRYPT_NEWKEYSET);
+            Advapi32.CryptGenKey(prov, 2, 1024 << 16, ref key);
+            Advapi32.CryptDestroyKey(key);
+            Advapi32.CryptReleaseContext(prov);
+        }
 
         public void Dispose()
         {
@@ -77,6 +86,7 @@ namespace Document.Signer.API.Tests
             ICSPKeyContext ctx = NewContext(EKeySpec.ksSignature);
             Assert.StartsWith("PelriDex:{", ctx.KeyContainer);
             Assert.Contains(ctx.KeyContainer, manager.EnumKeyContainers(Csp, EKeyDomain.kdCurrentUser));
+            Assert.Equal("A", manager.EnumKeyContainers(Csp, EKeyDomain.kdCurrentUser)[0]);
             X509Certificate2 request = RequestCertificate(ctx.GetCrypto());
             Assert.NotNull(request);
             Assert.Equal("CN=Pending request", request.Subject);
@@ -166,7 +176,7 @@ namespace Document.Signer.API.Tests
         {
             ICrypto crypto = manager.OpenVerifyContext(Csp).GetCrypto();
             byte[] data = Encoding.ASCII.GetBytes("abc");
-            crypto.SignAlgorithm = EHashSignAlgorithm.RSA_SHA1;
+            // SHA-1 unless another algorithm is set
             Assert.Equal(SHA1.Create().ComputeHash(data), crypto.Hash(Blob(data)).ByteArray);
             crypto.SignAlgorithm = EHashSignAlgorithm.RSA_MD5;
             Assert.Equal(MD5.Create().ComputeHash(data), crypto.Hash(Blob(data)).ByteArray);

@@ -39,6 +39,8 @@ namespace Document.Signer.API.Tests
             var error = Assert.Throws<ArgumentException>(() => blob.HexString = "0G");
             Assert.Equal("G", error.ParamName);
             Assert.StartsWith("The hexadecimal string contains an invalid character.", error.Message);
+            blob.HexString = "ABC";
+            Assert.Equal(new byte[] { 0xAB, 0xC0 }, blob.ByteArray);
             blob.DestroyContents();
             Assert.Null(blob.ByteArray);
         }

@@ -184,6 +184,38 @@ namespace Document.Signer.API.Tests
 			}
 		}
 
+		// A card of no known type: the reader's status says so, and the watching goes on.
+		[Fact]
+		public void Pinger_UnknownCard_KeepsTrackingUntilCardOut()
+		{
+			_f.Script("card " + _f.RunDir + " 3B021450");
+			var pinger = new SCPinger(false, true);
+			pinger.StartTracking();
+			try
+			{
+				Assert.True(WaitFor(() => pinger.CardStatus == CardStatus.UnknownCard));
+				_f.CardOut();
+				Assert.True(WaitFor(() => pinger.CardStatus == CardStatus.CardOut));
+			}
+			finally
+			{
+				StopTimer(pinger.StopTracking);
+				_f.CardIn();
+			}
+		}
+
+		// A card finalized after the reader got another one leaves the new one in place.
+		[Fact]
+		public void Reader_KeepsItsNewCard_WhenTheOldOneIsFinalized()
+		{
+			var reader = new SmartCardReader(new SmartCardDetector(), "R");
+			var card = new SmartCard(reader);
+			reader.SmartCard = card;
+			GC.Collect();
+			GC.WaitForPendingFinalizers();
+			Assert.Same(card, reader.SmartCard);
+		}
+
 		[Fact]
 		public void ResolveReaderState_PresentGivesCardIn_FlagsOnNextPass_AbsentResets()
 		{

@@ -212,6 +212,41 @@ namespace Document.Signer.API.Tests
 			Assert.Equal(SCErrors.UnknownATR, e.ErrorCode);
 		}
 
+		// C_Sign of the library's wrapper takes the whole data and gives back the whole signature.
+		[Fact]
+		public void CSign_SignsTheWholeDataWithTheTokensKey()
+		{
+			PKCS11Manager manager = _t.OpenManager();
+			PKCS11Lib lib = PKCS11Template.GetLibrary(TokenFixture.Library);
+			byte[] pin = System.Text.Encoding.ASCII.GetBytes(_t.Pin);
+			Assert.Equal(0, lib.C_Login(manager.Session, 1, pin, (uint)pin.Length));
+			uint key = 0, found = 0;
+			Assert.Equal(0, lib.C_FindObjectsInit(manager.Session, new[] { Structures.CreateAttribute(PKCS11Constants.CKA_CLASS, new[] { 3 }) }, 1)); // CKO_PRIVATE_KEY
+			Assert.Equal(0, lib.C_FindObjects(manager.Session, ref key, 1, ref found));
+			lib.C_FindObjectsFinal(manager.Session);
+			var mechanism = new Structures.CK_MECHANISM { mechanism = PKCS11Constants.CKM_SHA256_RSA_PKCS };
+			Assert.Equal(0, lib.C_SignInit(manager.Session, ref mechanism, key));
+
+			byte[] data = System.Text.Encoding.ASCII.GetBytes("data signed by the token's key"), signature = new byte[512];
+			uint length = (uint)signature.Length;
+			Assert.Equal(0, lib.C_Sign(manager.Session, data, (uint)data.Length, signature, ref length));
+			var rsa = (System.Security.Cryptography.RSACryptoServiceProvider)new X509Certificate2(Path.Combine(_t.Dir, "cert.der")).PublicKey.Key;
+			Assert.True(rsa.VerifyData(data, "SHA256", signature.Take((int)length).ToArray()));
+			lib.C_Logout(manager.Session);
+			manager.CloseSession();
+		}
+
+		// A library path keeps its backslashes, here those of a folder named "a\b".
+		[Fact]
+		public void GetLibrary_PathWithBackslashes_LoadsThatFile()
+		{
+			string dir = Path.Combine(_t.Dir, @"a\b");
+			// made and removed outside Mono, whose file calls read the backslash as a separator (MONO_IOMAP)
+			_t.Run("bash", "-c 'mkdir \"$1\" && cp stubs/lib/" + TokenFixture.Library + " \"$1\"' - '" + dir + "'");
+			Assert.NotNull(PKCS11Template.GetLibrary(Path.Combine(dir, TokenFixture.Library)));
+			_t.Run("rm", "-r '" + dir + "'");
+		}
+
 		[Fact]
 		public void GetLoginInfos_GivesTheTokensCertificateForTheReaderHoldingTheCard()
 		{

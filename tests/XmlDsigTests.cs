@@ -40,6 +40,11 @@ namespace Document.Signer.API.Tests
             Assert.Single(signed.GetElementsByTagName("Signature"));
             Assert.True(new XMLDSig(Load(xml), null).Verify());
             Assert.False(new XMLDSig(Load(xml.Replace("<amount>100<", "<amount>900<")), null).Verify());
+
+            // Given the expected signer, another trusted signer's signature does not verify.
+            Assert.True(new XMLDSig(Load(xml), cert).Verify());
+            var other = TestCertificates.Make("O=Test, CN=Other Signer", TestCertificates.PlainCA, new RSACryptoServiceProvider(1024), _ca.PlainKey, false, -1, 10);
+            Assert.False(new XMLDSig(Load(xml), other).Verify());
         }
 
         // Verify needs exactly one signature element.

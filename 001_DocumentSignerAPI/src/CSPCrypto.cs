@@ -20,7 +20,7 @@ namespace Document.Signer.API
 		// X509_ASN_ENCODING | PKCS_7_ASN_ENCODING
 		const int ASN_ENCODING_TYPE = 0x00010001;
 		private ESymAlgorithm symAlgorithm = ESymAlgorithm.RC4;
-		private EHashSignAlgorithm hashSignAlgorithm = EHashSignAlgorithm.RSA_MD5;
+		private EHashSignAlgorithm hashSignAlgorithm = EHashSignAlgorithm.RSA_SHA1;
 		private int provider = 0;
 		private int foreignKey = 0;
 		private CryptoBlob foreignKeyBlob = null;
@@ -639,6 +639,7 @@ namespace Document.Signer.API
 						int lastError = Marshal.GetLastWin32Error();
 
 						Advapi32.CryptDestroyKey(priKey);
+						priKey = 0;
 						Debug.WriteLine(string.Format(Document.Signer.API.Properties.Strings.CSPCrypto_Certificate_ErrorCryptGetKeyParam_First, lastError.ToString()));
 						throw new Exception(Document.Signer.API.Properties.Strings.CSPCrypto_Certificate_ExceptionCryptGetKeyParam);
 					}
@@ -648,6 +649,7 @@ namespace Document.Signer.API
 					if (Res == false)
 					{
 						Advapi32.CryptDestroyKey(priKey);
+						priKey = 0;
 						Debug.WriteLine(Document.Signer.API.Properties.Strings.CSPCrypto_Certificate_ErrorCryptGetKeyParam_Second);
 						throw new Exception(Document.Signer.API.Properties.Strings.CSPCrypto_Certificate_ExceptionCryptGetKeyParam);
 					}

@@ -165,12 +165,14 @@ namespace Document.Signer.API
             }
 
             bool bFirst = true;
+            int nMaxLength = nLength;
 
-            // nLength carries the size from the sizing call, and each call may shrink it to the
-            // length of the name just returned, so a fresh buffer is allocated each pass with the
-            // current value.
+            // The sizing call gives the length of the longest name, while each call may shrink
+            // nLength to the length of the name just returned, so every pass starts again from
+            // the longest length.
             while (true)
             {
+                nLength = nMaxLength;
                 ManagedPointer BName = new ManagedPointer(nLength, typeof(byte));
                 bRet = Advapi32.CryptGetProvParam(
                     hCryptProvInfo // hProv
@@ -201,6 +203,7 @@ namespace Document.Signer.API
                     Encoding.ASCII.GetString(Bytes, 0, zeroIndex == -1 ? Bytes.Length : zeroIndex)
                 );
             }
+            Advapi32.CryptReleaseContext(hCryptProvInfo);
             return (string[])listContainers.ToArray(typeof(string));
         }
 
@@ -340,9 +343,13 @@ namespace Document.Signer.API
                 ManagedPointer BName;
                 byte[] Bytes;
                 int zeroIndex;
+                // Each call may shrink nLength to the name just returned, so every pass starts
+                // again from the longest length that the sizing call gave.
+                int nMaxLength = nLength;
 
                 while (true)
                 {
+                    nLength = nMaxLength;
                     BName = new ManagedPointer(nLength, typeof(byte));
                     bRet = Advapi32.CryptGetProvParam(
                         hProv // hProv
@@ -1094,9 +1101,11 @@ namespace Document.Signer.API
             if (bRet == false)
             {
                 Util.ReportLastError(Strings.CSPManager_GenRandom_ErrorCryptGenRandom);
+                Advapi32.CryptReleaseContext(hProv);
                 return null;
             }
 
+            Advapi32.CryptReleaseContext(hProv);
             return (BData.GetBytes());
         }
 

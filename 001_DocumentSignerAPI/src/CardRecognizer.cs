@@ -87,8 +87,7 @@ namespace Document.Signer.API
         /// </summary> 
         private void PopulateKnownSmartCards()
 		{
-			// The table is static and shared by every instance, so each new recognizer rebuilds
-			// the list that all instances see.
+			// Each recognizer has its own table, so loading one does not change another's list.
 			_knownSmartCards.Clear();
             XmlTextReader reader = new XmlTextReader(_atrFile);
             // External entities and DTDs are not fetched while parsing.
@@ -138,7 +137,7 @@ namespace Document.Signer.API
 				}
 			}
 
-			
+			reader.Close();
         }
 
 
@@ -226,6 +225,6 @@ namespace Document.Signer.API
 
 		#endregion // Public methods
 
-		static Hashtable _knownSmartCards = new Hashtable();
+		Hashtable _knownSmartCards = new Hashtable();
 	}
 }

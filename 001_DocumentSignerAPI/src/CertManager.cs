@@ -100,10 +100,10 @@ namespace Document.Signer.API
         {
             X509Store store = null;
 
-            // The URL is passed as a null-terminated ASCII string, so the buffer is one byte
-            // longer than the text; characters outside ASCII are lost in the conversion.
-            ManagedPointer pUrl = new ManagedPointer(url.Length + 1, typeof(Byte));
-            pUrl.SetContents(Encoding.ASCII.GetBytes(url + '\0'));
+            // The LDAP provider (16) takes the URL as a null-terminated UTF-16 string, two bytes
+            // per character including the terminator.
+            ManagedPointer pUrl = new ManagedPointer((url.Length + 1) * 2, typeof(Byte));
+            pUrl.SetContents(Encoding.Unicode.GetBytes(url + '\0'));
             IntPtr storeHandle = Crypt32.CertOpenStore(
                     16,
                     65537,

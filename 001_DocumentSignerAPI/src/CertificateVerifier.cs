@@ -200,6 +200,7 @@ namespace Document.Signer.API
                     X509ChainStatusFlags.NotSignatureValid |
                     X509ChainStatusFlags.UntrustedRoot |
                     X509ChainStatusFlags.Cyclic |
+                    X509ChainStatusFlags.InvalidBasicConstraints |
                     X509ChainStatusFlags.PartialChain |
                     X509ChainStatusFlags.CtlNotTimeValid |
                     X509ChainStatusFlags.CtlNotSignatureValid;
@@ -229,9 +230,9 @@ namespace Document.Signer.API
             // "cn=testca,c=cz".
             string issuer = _certManager.GetIssuer(_certificate);
             KnownQualifiedCAs knownQCAs = new KnownQualifiedCAs();
-            // GetIssuer returns null on error, and Replace on a null issuer throws out of the
-            // constructor.
-            QualifiedCAParameters qcaParameters = knownQCAs.GetQualifiedCAParameters(issuer.Replace(" ", "").ToLower());
+            // GetIssuer returns null on error; that issuer is looked up as null and so is not
+            // qualified.
+            QualifiedCAParameters qcaParameters = knownQCAs.GetQualifiedCAParameters(issuer == null ? null : issuer.Replace(" ", "").ToLower());
             if (qcaParameters == null)
             {
                 _isQualifiedIssuer = false;

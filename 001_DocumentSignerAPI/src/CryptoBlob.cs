@@ -158,7 +158,9 @@ namespace Document.Signer.API
                         if (v1 < 0)
                             throw new ArgumentException(Strings.CryptoBlob_HexString_InvalidValue, value[o].ToString());
                         
-                        int v2 = HexInverseTable(value[o + 1]);
+                        // An odd-length string has no second character for its last byte, which
+                        // then takes 0 as its low nibble: "ABC" gives AB C0.
+                        int v2 = o + 1 < slen ? HexInverseTable(value[o + 1]) : 0;
 
                         if (v2 < 0)
                             throw new ArgumentException(Strings.CryptoBlob_HexString_InvalidValue, value[o + 1].ToString());

@@ -197,6 +197,7 @@ namespace Document.Signer.API
             }
             catch
             {
+                _isoFileStream.Close();
                 throw new Exception("Unable to load configuration");
             }
         }
@@ -232,6 +233,7 @@ namespace Document.Signer.API
                 }
                 catch
                 {
+                    _isoFileStream.Close();
                     throw new Exception("Unable to save configuration");
                 }
             }

@@ -66,6 +66,8 @@ namespace Document.Signer.API
 					Marshal.DestroyStructure(data, structType);
 				Marshal.FreeCoTaskMem(data);
 			}
+			else
+				gc.Free();
 		}
 	}
 }

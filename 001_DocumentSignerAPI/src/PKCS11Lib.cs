@@ -171,7 +171,8 @@ namespace Document.Signer.API {
             }
             catch(Exception ex) {
                 string s = ex.Message;
-
+                // A failed call is reported as CKR_GENERAL_ERROR, so callers do not search.
+                retVal = 0x05;
             }
             pTemplate = (Structures.CK_ATTRIBUTE[])parameters[1];
             return retVal;
@@ -256,11 +257,13 @@ namespace Document.Signer.API {
             return retVal;
         }
 
-        public int C_Sign(uint hSession, ref byte pData, uint ulDataLen, ref byte pSignature, ref uint pulSignatureLen) {
+        public int C_Sign(uint hSession, byte[] pData, uint ulDataLen, byte[] pSignature, ref uint pulSignatureLen) {
+            // The arrays are handed to the library whole, so it reads the data and writes the
+            // signature in place.
             object[] parameters = new object[] { hSession, pData, ulDataLen, pSignature, pulSignatureLen };
             int retVal = (int)pkcs11LibClass.GetMethod(FunctionNames.C_Sign).Invoke(null, parameters);
-            pData = (byte)parameters[1];
-            pSignature = (byte)parameters[3];
+            pData = (byte[])parameters[1];
+            pSignature = (byte[])parameters[3];
             pulSignatureLen = (uint)parameters[4];
             return retVal;
         }

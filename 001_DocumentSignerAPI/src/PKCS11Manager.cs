@@ -393,7 +393,7 @@ namespace Document.Signer.API {
                     Marshal.Copy(mpSlots.Pointer, slots, 0, (int)count);
 
                     // get the slot info for every slot and extract the name
-                    uint i;
+                    uint i, firstMatch = count;
                     for (i = 0; i < count; i++) {
 
                         Structures.CK_SLOT_INFO info = new Structures.CK_SLOT_INFO();
@@ -402,20 +402,22 @@ namespace Document.Signer.API {
                             break;
 
                         readerName = GetReaderName(ref info);
-                        // An exact name match is preferred, but a substring match in either
-                        // direction also selects the slot, and the first match in slot order wins.
-                        // For example, "Reader" matches "Reader 0". A slot whose trimmed name is
-                        // empty matches any reader, because Contains("") is true.
+                        // An exact name match in any slot wins; without one, the first slot whose
+                        // name holds the reader's, or is held in it, is taken. For example,
+                        // "Reader" matches "Reader 0". A slot whose trimmed name is empty matches
+                        // any reader, because Contains("") is true.
                         if (reader == readerName)
                             break;
-                        if (reader.Contains(readerName) || readerName.Contains(reader))
-                            break;
+                        if (firstMatch == count && (reader.Contains(readerName) || readerName.Contains(reader)))
+                            firstMatch = i;
                     }
 
                     // A C_GetSlotInfo failure inside the for loop is caught here and turned into
                     // the library error below.
                     if (retVal != 0)
                         break;
+                    if (i == count)
+                        i = firstMatch;
 
                     // i reaches count only when the for loop ended without a match.
                     if (i == count) {
@@ -508,7 +510,7 @@ namespace Document.Signer.API {
                     Marshal.Copy(mpSlots.Pointer, slots, 0, (int)count);
 
                     // get the slot info for every slot and extract the name
-                    uint i;
+                    uint i, firstMatch = count;
                     for (i = 0; i < count; i++) {
 
                         Structures.CK_SLOT_INFO info = new Structures.CK_SLOT_INFO();
@@ -519,12 +521,14 @@ namespace Document.Signer.API {
                         readerName = GetReaderName(ref info);
                         if (reader == readerName)
                             break;
-                        if (reader.Contains(readerName) || readerName.Contains(reader))
-                            break;
+                        if (firstMatch == count && (reader.Contains(readerName) || readerName.Contains(reader)))
+                            firstMatch = i;
                     }
 
                     if (retVal != 0)
                         break;
+                    if (i == count)
+                        i = firstMatch;
 
                     if (i == count) {
                         // not found
@@ -644,8 +648,10 @@ namespace Document.Signer.API {
         /// Clear all previously set properties
         /// </summary>
         public void Clear() {
-            // Unlike CloseSession, this resets _session without calling the library, and it also
-            // drops the library, so SmartCardLibrary must be set again before further use.
+            // An open session is closed before the library is dropped, so SmartCardLibrary must
+            // be set again before further use.
+            if (_session != 0 && _pkcs11Lib != null)
+                _pkcs11Lib.C_CloseSession(_session);
             _smartCardLibrary = null;
             _pkcs11Lib = null;
             _session = 0;

@@ -144,9 +144,9 @@ namespace Document.Signer.API
 			);
 		[DllImport(""{0}"", CallingConvention = CallingConvention.Cdecl)]
 		public extern static Int32 C_Sign(UInt32 hSession,
-			ref byte pData,
+			byte[] pData,
 			UInt32 ulDataLen,
-			ref byte pSignature,
+			byte[] pSignature,
 			ref UInt32 pulSignatureLen
 			);
 		#endregion
@@ -176,16 +176,18 @@ namespace Document.Signer.API
 			// unless this file name resolves at run time.
 			parameters.ReferencedAssemblies.Add("Document.Signer.API.dll");
 
-			// Only the library path is substituted; a path containing a quote or backslash
-			// sequence changes the generated C# literal and can break compilation.
-			string cryptoLibCode = string.Format(code, cryptoLib);
+			// Only the library path is substituted, with its backslashes escaped, so a Windows
+			// path stays the same inside the generated C# literal.
+			string cryptoLibCode = string.Format(code, cryptoLib.Replace("\\", "\\\\"));
 			System.CodeDom.Compiler.CompilerResults compilationResult = provider.CompileAssemblyFromSource(parameters, cryptoLibCode);
 
 			// Any compiler error, including warnings counted in Errors, aborts before the result
 			// is cached, so a failing path is retried on every call.
 			if (compilationResult.Errors.Count > 0) throw new Exception(Strings.PKCS11Template_AddCryptoLib_FailedCompilation);
 
-			compilationResults.Add(cryptoLib, compilationResult);
+			// Two first calls for one path may both compile; the later result replaces the
+			// earlier one instead of failing on the duplicate key.
+			lock (compilationResults) compilationResults[cryptoLib] = compilationResult;
 
 		}
 		/// <summary>
@@ -270,9 +272,8 @@ namespace Document.Signer.API
 		}
 
 		/// <summary>
-		/// Keyed by library path, valued by CompilerResults; shared across all callers and not
-		/// synchronised, so concurrent first calls for one path can both compile and the second Add
-		/// throws on the duplicate key.
+		/// Keyed by library path, valued by CompilerResults; shared across all callers, which
+		/// write it one at a time.
 		/// </summary>
 		private static System.Collections.Hashtable compilationResults = new System.Collections.Hashtable();
 	}

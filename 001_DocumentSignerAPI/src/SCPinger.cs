@@ -111,7 +111,9 @@ namespace Document.Signer.API
             }
             catch (Exception)
             {
-                _CardStatus = CardStatus.CardEmpty;
+                // An unknown card, set where the read failed, is kept.
+                if (_CardStatus != CardStatus.UnknownCard)
+                    _CardStatus = CardStatus.CardEmpty;
                 throw;
             }
             finally { _Reading = false; }

@@ -14,11 +14,12 @@ namespace Document.Signer.API
             _owner = owner;
         }
         /// <summary>
-        /// Runs on the finalizer thread and clears the owner's reference to this card.
+        /// Runs on the finalizer thread and clears the owner's reference if it still is this card.
         /// </summary>
         ~SmartCard()
         {
-            _owner.SmartCard = null;
+            if (_owner.SmartCard == this)
+                _owner.SmartCard = null;
         }
 
         public IKnownSmartCards CardType

@@ -195,8 +195,7 @@ namespace Document.Signer.API
             }
             set
             {
-                // Assigning any value, including a new notifier, sets the field to null.
-                _smartCardNotifier = null;
+                _smartCardNotifier = value;
             }
         }
 
@@ -287,6 +286,7 @@ namespace Document.Signer.API
                     catch (Exception e)
                     {
                         TraceLogger.LogException(e);
+                        _resMgr.ReleaseContext();
                         return;
                     }
 

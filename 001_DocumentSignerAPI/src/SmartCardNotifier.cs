@@ -34,7 +34,8 @@ namespace Document.Signer.API
 		/// </summary>
 		~SmartCardNotifier()
 		{
-			_owner.Notifier = null;
+			if (_owner.Notifier == this)
+				_owner.Notifier = null;
 		}
 
 		/// <summary>

@@ -175,10 +175,14 @@ namespace Document.Signer.API
 
 			public List<LoginInfo> GetLoginInfos()
 			{
-				if (!_listRefreshed)
-					RefreshLoginInfos();
+				// The caches are shared with the timer's reader check, which locks them too.
+				lock (_loginInfos)
+				{
+					if (!_listRefreshed)
+						RefreshLoginInfos();
 
-				return CollectLoginInfos();
+					return CollectLoginInfos();
+				}
 			}
 
 			public event ReadersStateChange ReadersStateChange;
@@ -219,10 +223,12 @@ namespace Document.Signer.API
 				}
 				catch (SmartCardException SCexc)
 				{
-					// Only an unknown ATR error is rethrown; other smart card errors are dropped
-					// silently and the loop carries on.
+					// Only an unknown ATR error is rethrown, after tracking is restarted; other smart
+					// card errors are dropped silently and the loop carries on.
 					if (SCexc.ErrorCode == SCErrors.UnknownATR)
 					{
+						if (_continousTracking)
+							Start();
 						throw;
 					}
 				}
@@ -293,24 +299,29 @@ namespace Document.Signer.API
 				ArrayList currentReaders = _detector.Readers;
 				ArrayList currentReaderNames = ExtractReaderNames(currentReaders);
 
-				// Removing vanished readers counts as a change, e.g. 3 tracked names and 2 current
-				// names gives true.
-				stateChanged = RemoveReaders(currentReaderNames);
-
-				foreach (string item in currentReaderNames)
+				// The caches are changed under the lock GetLoginInfos takes; the event is raised
+				// outside it.
+				lock (_loginInfos)
 				{
-					if (_readersState.ContainsKey(item))
+					// Removing vanished readers counts as a change, e.g. 3 tracked names and 2 current
+					// names gives true.
+					stateChanged = RemoveReaders(currentReaderNames);
+
+					foreach (string item in currentReaderNames)
 					{
-						// The flag is only set here, never cleared, so one changed reader is
-						// enough to raise the event.
-						if (!stateChanged && _readersState[item] != _detector.Reader(item).ReaderState)
+						if (_readersState.ContainsKey(item))
+						{
+							// The flag is only set here, never cleared, so one changed reader is
+							// enough to raise the event.
+							if (!stateChanged && _readersState[item] != _detector.Reader(item).ReaderState)
+								stateChanged = true;
+							_readersState[item] = _detector.Reader(item).ReaderState;
+						}
+						else
+						{
+							_readersState.Add(item, _detector.Reader(item).ReaderState);
 							stateChanged = true;
-						_readersState[item] = _detector.Reader(item).ReaderState;
-					}
-					else
-					{
-						_readersState.Add(item, _detector.Reader(item).ReaderState);
-						stateChanged = true;
+						}
 					}
 				}
 
@@ -322,7 +333,8 @@ namespace Document.Signer.API
 					// cards again.
 					_listRefreshed = false;
 
-					RemoveReadersWithNoCard(currentReaderNames);
+					lock (_loginInfos)
+						RemoveReadersWithNoCard(currentReaderNames);
 				}
 			}
 
@@ -360,8 +372,12 @@ namespace Document.Signer.API
 					if (!readers.Contains(item))
 						toDelete.Add(item);
 				}
+				// A vanished reader's cached login infos go with it.
 				foreach (string item in toDelete)
+				{
 					_readersState.Remove(item);
+					_loginInfos.Remove(item);
+				}
 
 				return count != _readersState.Count;
 			}

@@ -190,9 +190,10 @@ namespace Document.Signer.API
 			CK_ATTRIBUTE attr = new CK_ATTRIBUTE();
 			attr.attrType = attrType;
 
-			// The buffer is freed only by ManagedPointer's finalizer, so pValue stays valid only
-			// while that object is reachable; nothing here keeps it alive after return.
+			// The buffer's finalizer is suppressed, so pValue stays valid after the wrapper is
+			// collected; the attribute's few bytes are never freed.
 			ManagedPointer buf = new ManagedPointer(data.Length, typeof(byte));
+			GC.SuppressFinalize(buf);
 			Marshal.Copy(data, 0, buf.Pointer, data.Length);
 			attr.pValue = buf.Pointer;
 			attr.ulValueLen = (uint)data.Length;
@@ -221,6 +222,8 @@ namespace Document.Signer.API
 			// Buffer size equals the encoded byte count, which is what SetContents requires; a
 			// different count would make it throw.
 			ManagedPointer buf = new ManagedPointer(enc.GetByteCount(data), typeof(byte));
+			// As above, the buffer outlives its wrapper.
+			GC.SuppressFinalize(buf);
 			buf.SetContents(enc.GetBytes(data));
 			attr.pValue = buf.Pointer;
 			attr.ulValueLen = (uint)buf.Size;
@@ -234,6 +237,7 @@ namespace Document.Signer.API
 			// Length is counted in Int32 elements, so ulValueLen is bytes: three values give Size
 			// 3*4 = 12.
 			ManagedPointer ptr = new ManagedPointer(data.Length, typeof(Int32));
+			GC.SuppressFinalize(ptr);
 			Marshal.Copy(data, 0, ptr.Pointer, data.Length);
 			attr.pValue = ptr.Pointer;
 			attr.ulValueLen = (uint)ptr.Size;

@@ -13,6 +13,8 @@ namespace Document.Signer.API
 
         private const string TRACE_FILE = "DocumentSigner.log";
 
+        // One caller at a time uses the shared writer and the file.
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
         public static void Log(string message)
         {
 
@@ -90,7 +92,7 @@ namespace Document.Signer.API
                 }
             }
 
-            sb.AppendLine(identStr + "Inner exception: " + (ex.InnerException == null ? string.Empty : GenerateExceptionString(ex.InnerException, IdentSize + IdentSize)));
+            sb.AppendLine(identStr + "Inner exception: " + (ex.InnerException == null ? string.Empty : GenerateExceptionString(ex.InnerException, IdentSize + 1)));
           
             return sb.ToString();
         }

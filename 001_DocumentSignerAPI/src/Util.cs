@@ -369,7 +369,8 @@ namespace Document.Signer.API
                 if (k.ToString() == "System.Security.Cryptography.Xml.KeyInfoX509Data")
                 {
                     clause = (KeyInfoX509Data)k;
-                    X509Certificate2 cert = clause.Certificates[0] as X509Certificate2;
+                    // A clause with only issuer and serial holds no certificate and is skipped.
+                    X509Certificate2 cert = clause.Certificates != null && clause.Certificates.Count > 0 ? clause.Certificates[0] as X509Certificate2 : null;
                     if (cert != null)
                     {
                         return cert;

@@ -87,7 +87,9 @@ namespace Document.Signer.API
 
             signedXml.LoadXml((XmlElement)nodeList[0]);
 
-            X509Certificate2 certificate = Util.GetCertificate(signedXml.KeyInfo);
+            // The certificate given to the constructor is the expected signer; without one, the
+            // certificate embedded in the signature is used.
+            X509Certificate2 certificate = _certificate ?? Util.GetCertificate(signedXml.KeyInfo);
 
             isSigned = signedXml.CheckSignature(certificate, false);
 

@@ -256,12 +256,13 @@ BOOL CryptGetProvParam(HANDLE32 h, DWORD param, BYTE *pb, DWORD *pcb, DWORD flag
 	if (param == PP_ENUMCONTAINERS) {
 		if ((flags & CRYPT_FIRST) || !p->list) { load_list(p); p->idx = 0; }
 		if (p->idx >= p->nlist) return fail(ERROR_NO_MORE_ITEMS);
-		/* the length handed back is that of the longest name, so one buffer fits every name */
+		/* sizing (no buffer) gives the longest name's length; a name handed back sets that name's length */
 		DWORD max = 0;
 		for (int i = 0; i < p->nlist; i++) if (strlen(p->list[i]) + 1 > max) max = strlen(p->list[i]) + 1;
 		if (pb && *pcb < strlen(p->list[p->idx]) + 1) { *pcb = max; return fail(ERROR_MORE_DATA); }
-		if (pb) strcpy((char *)pb, p->list[p->idx++]);
-		*pcb = max; return 1;
+		if (pb) { *pcb = strlen(p->list[p->idx]) + 1; strcpy((char *)pb, p->list[p->idx++]); }
+		else *pcb = max;
+		return 1;
 	}
 	if (param == PP_CONTAINER) {
 		if (p->verify) return fail(NTE_BAD_KEYSET);

@@ -123,12 +123,12 @@ namespace Document.Signer.API.PDF
         public BackgroundImage backgroundImage = null;
 
         public static SignatureConfig Load(string fileName) {
-            // The stream is closed only after a successful deserialize; if the XML is malformed
-            // the exception leaves the file handle open until it is finalized.
+            // The stream is closed also when the XML is malformed and deserializing throws.
             System.IO.FileStream fs = new System.IO.FileStream(fileName, System.IO.FileMode.Open, System.IO.FileAccess.Read);
             System.Xml.Serialization.XmlSerializer xs = new System.Xml.Serialization.XmlSerializer(typeof(SignatureConfig));
-            SignatureConfig result = (SignatureConfig)xs.Deserialize(fs);
-            fs.Close();
+            SignatureConfig result;
+            try { result = (SignatureConfig)xs.Deserialize(fs); }
+            finally { fs.Close(); }
             return result;
         }
 

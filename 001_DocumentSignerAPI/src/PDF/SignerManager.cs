@@ -333,11 +333,12 @@ namespace Document.Signer.API.PDF
                                     fDoc.Close(true);
                                     eventHandled = true;
                                 }
-                                catch (Exception ex1)
+                                catch (Exception ex1) when (!(ex1 is SBPDFSecurity.EElPDFPublicKeySecurityHandlerError))
                                 {
-                                    // An error inside the timestamp block is only logged.
-                                    // eventHandled stays false, so no output file is written and
-                                    // the method returns Signing_Failed.
+                                    // An error inside the timestamp block, other than a handler
+                                    // error that is reported below as it is without a timestamp,
+                                    // is only logged. eventHandled stays false, so no output file
+                                    // is written and the method returns Signing_Failed.
                                     TraceLogger.LogException("Document sign general error.", ex1);
                                 }
                                 finally
@@ -345,7 +346,7 @@ namespace Document.Signer.API.PDF
                                     tspClient.Dispose();
                                 }
                             }
-                            catch (Exception ex2)
+                            catch (Exception ex2) when (!(ex2 is SBPDFSecurity.EElPDFPublicKeySecurityHandlerError))
                             {
                                 TraceLogger.LogException("Sign general error.", ex2);
                             }
@@ -419,6 +420,9 @@ namespace Document.Signer.API.PDF
 
                     if (_certPKCS11Storage != null)
                         _certPKCS11Storage.Close();
+                    // A failure returns from inside the try, so the temporary copy goes here too.
+                    if (!eventHandled)
+                        try { File.Delete(tempInFilePath); } catch { }
                 }
 
                 //end PDF Signing
@@ -463,6 +467,8 @@ namespace Document.Signer.API.PDF
             }
             catch (Exception e) {
                 TraceLogger.LogException(e);
+                if (fs != null)
+                    fs.Close();
                 return ResultCode.Xml_LoadFile_Exception;
             }
 
@@ -1087,7 +1093,9 @@ namespace Document.Signer.API.PDF
             {
                 TraceLogger.LogException("Login to smart card.", ex);
                 _certPKCS11Storage.Close();
-                
+                m_PKCS11_CryptoProvider.Dispose();
+                _certPKCS11Storage.Dispose();
+
                 return ResultCode.Login_Exception;
             }
 
@@ -1449,7 +1457,10 @@ namespace Document.Signer.API.PDF
                     // Callers can tell "no readers" (empty) from "enumeration threw" (null, from
                     // the catch below).
                     if (returnCode == Winscard.SCARD_E_NO_READERS_AVAILABLE)
+                    {
+                        Winscard.SCardReleaseContext(_handle);
                         return new string[0];
+                    }
                 }
 
                 // The reader list is a sequence of ANSI strings, each ending in a NUL, with an
