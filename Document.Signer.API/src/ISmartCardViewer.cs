@@ -19,4 +19,6 @@ namespace Document.Signer.API
 
         int ReadersCount { get; }
     }
+
+    public delegate void ReadersStateChange(IDictionary<string, ESmartCardReaderState> readersState);
 }

@@ -1,68 +1,7 @@
 using System;
-using System.Collections.Generic;
 
 namespace Document.Signer.API
 {
-    public interface IKnownSmartCards
-    {
-        string CSP { get; }
-        string SmartCardLibrary { get; }
-    }
-
-    internal interface IPKCS11Manager
-    {
-        string Label { get; }
-        string Manufacturer { get; }
-        int MaximalPinLength { get; }
-        int MinimalPinLength { get; }
-        int PinRetries { get; }
-        string SerialNumber { get; }
-        bool SessionOpen { get; }
-        string SmartCardLibrary { get; set; }
-
-        void ChangePin(string oldPin, string newPin);
-        void ChangePuk(string oldPuk, string newPuk);
-        void CloseSession();
-        List<string> EnumCardReaders(bool onlyWithCardPresent);
-        void LoadTokenInfo(string reader);
-        void OpenSession(string reader);
-        void OpenSession();
-        void UnblockCard(string puk, string newPin);
-
-        void Clear();
-    }
-
-    public interface IPKAlgorithm
-    {
-        /// <summary>
-        /// Both sizes are passed by ref, so callers must initialise them before the call.
-        /// </summary>
-        void GetKeyConstraints(ref int rnMinSize, ref int rnMaxSize);
-
-        EPKError GenerateKeys(int nSizeBits);
-        void CleanUpKeys();
-
-        EPKError GetPublicKey(ref CryptoBlob rPublicKey);
-        EPKError GetPrivateKey(ref CryptoBlob rPrivateKey);
-        EPKError GetParams(ref CryptoBlob rParams);
-
-        EPKError SetPublicKey(ref CryptoBlob rPublicKey);
-        EPKError SetPrivateKey(ref CryptoBlob rPrivateKey);
-        EPKError SetParams(ref CryptoBlob rParams);
-
-        bool IsPublicKeyReady();
-        bool IsPrivateKeyReady();
-        bool AreParamsReady();
-
-        bool DoKeysMatch();
-
-        EPKError PublicEncrypt(byte[] pbySrc, ref CryptoBlob rDest);
-        EPKError PrivateDecrypt(byte[] pbySrc, ref CryptoBlob rDest);
-
-        EPKError Sign(byte[] pbyHash, ref CryptoBlob rSignature);
-        EPKError Verify(byte[] pbyHash, byte[] pbySignature);
-    }
-
     /// <summary>
     /// This is not a Flags enum, and Vendor is 240, which overlaps the IDE, USB and PCMCIA bits, so
     /// compare whole values.
@@ -185,6 +124,4 @@ namespace Document.Signer.API
 		Display = 128,
 		EncryptedInput = 32768
 	}
-
-	public delegate void ReadersStateChange(IDictionary<string, ESmartCardReaderState> readersState);
 }
