@@ -123,9 +123,7 @@ namespace Document.Signer.API
 				}
 
 				//create blob
-				ICryptoBlob PublicKey = CryptoBlob.CreateObject(encodedPkiBuffer.GetBytes());
-
-				return PublicKey;
+				return CryptoBlob.CreateObject(encodedPkiBuffer.GetBytes());
 			}
 		}
 
@@ -412,9 +410,7 @@ namespace Document.Signer.API
 
 			//create encrypted blob
 			pkEncryptedBuffer.Size = messageLen;
-			ICryptoBlob EncryptedBlob = CryptoBlob.CreateObject(pkEncryptedBuffer.GetBytes());
-
-			return EncryptedBlob;
+			return CryptoBlob.CreateObject(pkEncryptedBuffer.GetBytes());
 		}
 
 		//*****************************************************************
@@ -450,9 +446,7 @@ namespace Document.Signer.API
 
 				//create blob
 				pkMessageBuffer.Size = messageLen;
-				ICryptoBlob DecryptedBlob = CryptoBlob.CreateObject(pkMessageBuffer.GetBytes());
-				
-				return DecryptedBlob;
+				return CryptoBlob.CreateObject(pkMessageBuffer.GetBytes());
 			}
 			
 			return null;
@@ -735,9 +729,7 @@ namespace Document.Signer.API
 				throw new Exception(Document.Signer.API.Properties.Strings.CSPCrypto_GenRandom_ExceptionCryptGenRandom);
 			}
 
-			ICryptoBlob Rnd = CryptoBlob.CreateObject(pkRndBuffer.GetBytes());
-
-			return Rnd;
+			return CryptoBlob.CreateObject(pkRndBuffer.GetBytes());
 		}
 
 		#region Private Methods
@@ -1042,7 +1034,7 @@ namespace Document.Signer.API
 
 			int encodedSize = 0;
 			Boolean retValue = Crypt32.CryptDecodeObject(ASN_ENCODING_TYPE, Window.Constants.X509_PUBLIC_KEY_INFO, pkKeyInfo.Pointer, pkKeyInfo.Size, 0, IntPtr.Zero, ref encodedSize);
-			string gah = Util.GetWin32ErrorMessage();
+			string errorMessage = Util.GetWin32ErrorMessage();
 			if (retValue == false)
 			{
 				Debug.WriteLine(Document.Signer.API.Properties.Strings.CSPCrypto_ExtractPublicKey_ErrorCryptDecodeObject_First);

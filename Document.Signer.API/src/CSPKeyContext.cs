@@ -36,8 +36,8 @@ namespace Document.Signer.API
 		{
 			// Adds a reference to the caller's provider handle so this object owns its own
 			// reference; the finalizer releases it, and the caller must still release its own.
-			bool b = Advapi32.CryptContextAddRef(provider);
-			if (! b)
+			bool succeeded = Advapi32.CryptContextAddRef(provider);
+			if (! succeeded)
 			{
 				Debug.WriteLine(Strings.CSPKeyContext_Initialize_ErrorContextAddReference);
 				throw new Exception(Strings.CSPKeyContext_Initialize_ExceptionContextAddReference);
@@ -96,14 +96,14 @@ namespace Document.Signer.API
 
         public void SetPIN(string PIN)
         {
-            Enumerations.GetParamTypes t;
+            Enumerations.GetParamTypes pinParam;
             // The PIN parameter type must match the key slot: exchange keys take the exchange PIN,
             // signature keys the signature PIN.
             switch (this.keySpecification)
             {
-                case Advapi32.KeySpec.AT_KEYEXCHANGE: t = Enumerations.GetParamTypes.PP_KEYEXCHANGE_PIN;
+                case Advapi32.KeySpec.AT_KEYEXCHANGE: pinParam = Enumerations.GetParamTypes.PP_KEYEXCHANGE_PIN;
                     break;
-                case Advapi32.KeySpec.AT_SIGNATURE: t = Enumerations.GetParamTypes.PP_SIGNATURE_PIN;
+                case Advapi32.KeySpec.AT_SIGNATURE: pinParam = Enumerations.GetParamTypes.PP_SIGNATURE_PIN;
                     break;
                 default:
                     throw new Exception(Strings.CSPKeyContext_SetPIN_VerifyContextOnly);
@@ -115,8 +115,8 @@ namespace Document.Signer.API
             // '?' in the encoding.
             Document.Signer.API.ManagedPointer managedPointer = new Document.Signer.API.ManagedPointer(PIN.Length + 1, typeof(byte)); //Adaptacion a GermanCSP. añadido \0 al final de la cadena
             managedPointer.SetContents(Encoding.ASCII.GetBytes(PIN + '\0'));
-            bool b = Document.Signer.API.Advapi32.CryptSetProvParam(this.provider, t, managedPointer.Pointer, Document.Signer.API.Enumerations.GetParamFlags.NONE);
-            if (!b)
+            bool succeeded = Document.Signer.API.Advapi32.CryptSetProvParam(this.provider, pinParam, managedPointer.Pointer, Document.Signer.API.Enumerations.GetParamFlags.NONE);
+            if (!succeeded)
             {
                 Debug.WriteLine(Strings.CSPKeyContext_SetPIN_ErrorCryptSetProvParam);
                 throw new Exception(Strings.CSPKeyContext_SetPIN_ExceptionCryptSetProvParam);
@@ -132,8 +132,8 @@ namespace Document.Signer.API
             // Acquiring with CRYPT_DELETEKEYSET deletes the container instead of opening it, so
             // the returned handle is not usable and is not released.
             int phProv = -1;
-            bool b = Advapi32.CryptAcquireContext(ref phProv, this.keyContainer, this.csp, Document.Signer.API.Enumerations.ProviderType.PROV_RSA_FULL, (uint)Document.Signer.API.Enumerations.KeyContainerPermissions.CRYPT_DELETEKEYSET | (keyDomain == EKeyDomain.kdLocalMachine ? (uint)Enumerations.AcquireContextFlags.CRYPT_MACHINE_KEYSET : 0u));
-            if (! b)
+            bool succeeded = Advapi32.CryptAcquireContext(ref phProv, this.keyContainer, this.csp, Document.Signer.API.Enumerations.ProviderType.PROV_RSA_FULL, (uint)Document.Signer.API.Enumerations.KeyContainerPermissions.CRYPT_DELETEKEYSET | (keyDomain == EKeyDomain.kdLocalMachine ? (uint)Enumerations.AcquireContextFlags.CRYPT_MACHINE_KEYSET : 0u));
+            if (! succeeded)
             {
                 Debug.WriteLine(String.Format(Strings.CSPKeyContext_Destroy_ErrorCryptAcquireContext, keyContainer, csp));
                 throw new Exception(Strings.CSPKeyContext_Destroy_ExceptionCryptAcquireContext);
@@ -144,8 +144,7 @@ namespace Document.Signer.API
         {
             // The crypto object shares this provider handle without adding a reference, so it must
             // not outlive this context.
-            CSPCrypto cspCrypto = new CSPCrypto(this.provider, this.keySpecification);
-            return cspCrypto;
+            return new CSPCrypto(this.provider, this.keySpecification);
         }
 
 

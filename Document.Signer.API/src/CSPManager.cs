@@ -74,7 +74,7 @@ namespace Document.Signer.API
                 );
                 if (bRet == false)
                 {
-                    int nError = (int)Marshal.GetLastWin32Error();
+                    int nError = Marshal.GetLastWin32Error();
                     if (nError == (int)Enumerations.Win32ErrorCode.ERROR_NO_MORE_ITEMS)
                         break;
 
@@ -91,7 +91,7 @@ namespace Document.Signer.API
                 );
                 if (bRet == false)
                 {
-                    int nError = (int)Marshal.GetLastWin32Error();
+                    int nError = Marshal.GetLastWin32Error();
                     if (nError == (int)Enumerations.Win32ErrorCode.ERROR_NO_MORE_ITEMS)
                         break;
 
@@ -154,7 +154,7 @@ namespace Document.Signer.API
             // returned after releasing the handle.
             if (!bRet)
             {
-                int nError = (int)Marshal.GetLastWin32Error();
+                int nError = Marshal.GetLastWin32Error();
                 if (nError != (int)Enumerations.Win32ErrorCode.ERROR_NO_MORE_ITEMS)
                 {
                     Debug.WriteLine(Strings.CSPManager_EnumKeyContainers_ErrorCryptGetProvParam_First);
@@ -186,7 +186,7 @@ namespace Document.Signer.API
 
                 if (!bRet)
                 {
-                    int nError = (int)Marshal.GetLastWin32Error();
+                    int nError = Marshal.GetLastWin32Error();
                     if (nError == (int)Enumerations.Win32ErrorCode.ERROR_NO_MORE_ITEMS)
                         break;
                     Advapi32.CryptReleaseContext(hCryptProvInfo);
@@ -334,7 +334,7 @@ namespace Document.Signer.API
                 );
                 if (!bRet)
                 {
-                    int nError = (int)Marshal.GetLastWin32Error();
+                    int nError = Marshal.GetLastWin32Error();
                     Advapi32.CryptReleaseContext(hProv);
                     Util.ReportLastError(Strings.CSPManager_RegisterCertificate_ErrorCryptGetProvParam, nError);
                 }
@@ -363,7 +363,7 @@ namespace Document.Signer.API
 
                     if (!bRet)
                     {
-                        int nError = (int)Marshal.GetLastWin32Error();
+                        int nError = Marshal.GetLastWin32Error();
                         if (nError == (int)Enumerations.Win32ErrorCode.ERROR_NO_MORE_ITEMS)
                             break;
 
@@ -454,7 +454,7 @@ namespace Document.Signer.API
                         );
                         if (!bRet)
                         {
-                            int nError = (int)Marshal.GetLastWin32Error();
+                            int nError = Marshal.GetLastWin32Error();
                             Advapi32.CryptReleaseContext(hCtx);
                             Crypt32.CertCloseStore(hStore, (int)Enumerations.CertCloseDWFlags.CERT_CLOSE_STORE_FORCE_FLAG);
                             Util.ReportLastError(Strings.CSPManager_RegisterCertificate_ErrorCryptSetProvParam, nError);
@@ -464,10 +464,10 @@ namespace Document.Signer.API
                         hKey = 0;
                         PVoid = new ManagedPointer(1, typeof(IntPtr));
                         // Key spec 1 selects the key-exchange key of the container.
-                        bRet = Advapi32.CryptGetUserKey(hCtx, 1, ref hKey);
+                        bRet = Advapi32.CryptGetUserKey(hCtx, Advapi32.KeySpec.AT_KEYEXCHANGE, ref hKey);
                         if (!bRet)
                         {
-                            int nError = (int)Marshal.GetLastWin32Error();
+                            int nError = Marshal.GetLastWin32Error();
                             Advapi32.CryptReleaseContext(hCtx);
                             Util.ReportLastError(Strings.CSPManager_RegisterCertificate_ErrorCryptGetUserKey, nError);
                         }
@@ -485,7 +485,7 @@ namespace Document.Signer.API
                             );
                             if (!bRet)
                             {
-                                int nError = (int)Marshal.GetLastWin32Error();
+                                int nError = Marshal.GetLastWin32Error();
                                 Advapi32.CryptDestroyKey(hKey);
                                 Advapi32.CryptReleaseContext(hCtx);
                                 Util.ReportLastError(Strings.CSPManager_RegisterCertificate_ErrorCryptGetKeyParam, nError);
@@ -501,7 +501,7 @@ namespace Document.Signer.API
                                 );
                                 if (!bRet)
                                 {
-                                    int nError = (int)Marshal.GetLastWin32Error();
+                                    int nError = Marshal.GetLastWin32Error();
                                     Advapi32.CryptDestroyKey(hKey);
                                     Advapi32.CryptReleaseContext(hCtx);
                                     Util.ReportLastError(Strings.CSPManager_RegisterCertificate_ErrorCryptGetKeyParam, nError);
@@ -525,7 +525,7 @@ namespace Document.Signer.API
                                     );
                                     if (pCert == IntPtr.Zero)
                                     {
-                                        int nError = (int)Marshal.GetLastWin32Error();
+                                        int nError = Marshal.GetLastWin32Error();
                                         Advapi32.CryptReleaseContext(hCtx);
                                         Util.ReportLastError(Strings.CSPManager_RegisterCertificate_ErrorCertCreateCertificateContext, nError);
                                     }
@@ -540,7 +540,7 @@ namespace Document.Signer.API
                                         // The provider info links the certificate to this
                                         // container and provider with key spec 1, so later lookups
                                         // of its private key go back to the smart-card container.
-                                        KeyInfo.dwKeySpec = 1;
+                                        KeyInfo.dwKeySpec = Advapi32.KeySpec.AT_KEYEXCHANGE;
                                         KeyInfo.pwszContainerName = container;
                                         KeyInfo.pwszProvName = CSP;
                                         KeyInfo.dwProvType = (int)PROVIDER_TYPE;
@@ -567,7 +567,7 @@ namespace Document.Signer.API
                                         );
                                         if (!bRet)
                                         {
-                                            int nError = (int)Marshal.GetLastWin32Error();
+                                            int nError = Marshal.GetLastWin32Error();
                                             Advapi32.CryptReleaseContext(hCtx);
                                             Util.ReportLastError(Strings.CSPManager_RegisterCertificate_ErrorCertSetCertificateContextProperty, nError);
                                         }
@@ -582,7 +582,7 @@ namespace Document.Signer.API
                                             );
                                             if (!bRet)
                                             {
-                                                int nError = (int)Marshal.GetLastWin32Error();
+                                                int nError = Marshal.GetLastWin32Error();
                                                 Advapi32.CryptReleaseContext(hCtx);
                                                 Util.ReportLastError(
                                                     Strings.CSPManager_RegisterCertificate_ErrorCertAddCertificateContextToStore
@@ -1410,12 +1410,12 @@ namespace Document.Signer.API
             if (bExportable)
                 dwFlags |= (int)Enumerations.CertStoreFlags.CRYPT_EXPORTABLE;
 
-            int hTemp2 = 0;
+            int hCryptKey = 0;
             bRet = Advapi32.CryptGenKey(
                   hProv
                 , dwKeySpec
                 , dwFlags
-                , ref hTemp2
+                , ref hCryptKey
             );
             if (!bRet)
             {
@@ -1429,7 +1429,7 @@ namespace Document.Signer.API
                     )
                 );
             }
-            Advapi32.CryptDestroyKey(hTemp2);
+            Advapi32.CryptDestroyKey(hCryptKey);
 
 
             CSPKeyContext objCryptoKey = new CSPKeyContext();

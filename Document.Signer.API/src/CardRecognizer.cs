@@ -104,12 +104,12 @@ namespace Document.Signer.API
 					{
 						//Read ATR value and add it to the hash table
 						int attributeCount = reader.AttributeCount;
-						string cardId = string.Empty;
+						string cardType = string.Empty;
 						if (attributeCount > 0)
 						{
 							// If the attribute is absent, GetAttribute gives null, and
 							// RecognizeCard's Enum.Parse later throws for that card.
-							cardId = reader.GetAttribute("cardType");
+							cardType = reader.GetAttribute("cardType");
 						}
 
 						// Reads forward to the next ATR element, even one outside this SmartCard,
@@ -129,7 +129,7 @@ namespace Document.Signer.API
 						cardName = reader.Value;
 
 						//Add read values to the hash table
-						SmartCardProperties prop = new SmartCardProperties(cardName, cardId);
+						SmartCardProperties prop = new SmartCardProperties(cardName, cardType);
 						// Hashtable.Add throws on a duplicate key, so two entries with the same
 						// ATR make loading fail.
 						_knownSmartCards.Add(key, prop);

@@ -106,9 +106,9 @@ namespace Document.Signer.API
             pUrl.SetContents(Encoding.Unicode.GetBytes(url + '\0'));
             IntPtr storeHandle = Crypt32.CertOpenStore(
                     16,
-                    65537,
+                    (int)Enumerations.CertificateEncodingType.PKCS_7_OR_X509_ASN_ENCODING,
                     0,
-                    32768,
+                    (int)Enumerations.CertificateFlags.CERT_STORE_READONLY_FLAG,
                     pUrl.Pointer);
 
             // A zero handle means the native open failed, and the last error is reported before
@@ -318,7 +318,7 @@ namespace Document.Signer.API
             Enumerations.ProviderType provType = (Enumerations.ProviderType)Enum.Parse(typeof(Enumerations.ProviderType), keyInfo.dwProvType.ToString());
             // Flag bit 32 in the key provider info marks a machine key set; otherwise the key is
             // taken as the current user's.
-            EKeyDomain keyDomain = ((keyInfo.dwFlags & 32) == 32)
+            EKeyDomain keyDomain = ((keyInfo.dwFlags & (int)Enumerations.KeySetFlags.CRYPT_MACHINE_KEYSET) == (int)Enumerations.KeySetFlags.CRYPT_MACHINE_KEYSET)
                                                 ? EKeyDomain.kdLocalMachine
                                                 : EKeyDomain.kdCurrentUser;
 
@@ -342,15 +342,15 @@ namespace Document.Signer.API
 
             // The returned context holds the handle from CryptAcquireContext; this method does not
             // release it.
-            CSPKeyContext csPKeyContext = new CSPKeyContext();
-            csPKeyContext.Initialize(
+            CSPKeyContext keyContext = new CSPKeyContext();
+            keyContext.Initialize(
                 csp,
                 keyInfo.dwKeySpec,
                 provider, container,
                 keyDomain);
 
 
-            return csPKeyContext;
+            return keyContext;
         }
 
         /// <summary>
@@ -435,7 +435,7 @@ namespace Document.Signer.API
         /// <returns>The common name, or an empty string.</returns>
         public string GetCommonName(string dname)
         {
-            string s = string.Empty;
+            string commonName = string.Empty;
             string name = string.Empty;
 
             // The name is split on every comma, so a common name whose value contains a comma is
@@ -449,13 +449,13 @@ namespace Document.Signer.API
                 // wins.
                 if (name.StartsWith("cn", StringComparison.InvariantCultureIgnoreCase))
                 {
-                    s = name.Substring(3);
+                    commonName = name.Substring(3);
                     break;
                 }
             }
 
             // When no common name is found the result is an empty string, not null.
-            return s;
+            return commonName;
         }
 
     }

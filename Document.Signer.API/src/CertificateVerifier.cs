@@ -193,7 +193,7 @@ namespace Document.Signer.API
                 // Only these flags fail the chain. RevocationStatusUnknown, OfflineRevocation,
                 // NotValidForUsage and the name and policy constraint flags are only reported, so
                 // an unreachable revocation server alone does not make the chain invalid.
-                X509ChainStatusFlags flag =
+                X509ChainStatusFlags failingFlags =
                     X509ChainStatusFlags.NotTimeValid |
                     X509ChainStatusFlags.NotTimeNested |
                     X509ChainStatusFlags.Revoked |
@@ -210,7 +210,7 @@ namespace Document.Signer.API
                 {
                     // Each status entry is tested on its own, and one failing flag in any entry
                     // marks the whole chain invalid.
-                    if ((status.Status & flag) != 0)
+                    if ((status.Status & failingFlags) != 0)
                         chainValid = false;
 
                     // The text for every entry is collected, including those that do not fail the

@@ -54,8 +54,7 @@ namespace Document.Signer.API
         /// <returns>a new CryptoBlob object</returns>
         public static CryptoBlob CreateObject(byte[] rawData)
         {
-            var blob = new CryptoBlob {ByteArray = rawData};
-            return blob;
+            return new CryptoBlob {ByteArray = rawData};
         }
 
         /// <summary>
@@ -77,8 +76,7 @@ namespace Document.Signer.API
             tmpVal.Buffer = dataSubset;
 
             // ByteArray copies again, so the blob's storage is separate from dataSubset.
-            var blob = new CryptoBlob {ByteArray = tmpVal.Buffer};
-            return blob;
+            return new CryptoBlob {ByteArray = tmpVal.Buffer};
         }
 
         ~CryptoBlob()

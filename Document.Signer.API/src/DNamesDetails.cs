@@ -14,24 +14,23 @@ namespace Document.Signer.API
         }
         private void Parse(string commonString)
         {
-            string tmp = commonString;
             // The part before the first '/' holds name, numbers and ids; parts[1] is the issuer,
             // so input with no '/' throws IndexOutOfRangeException here.
-            string[] parts = tmp.Split('/');
+            string[] parts = commonString.Split('/');
             string fPart = parts[0];
             IssuerCommonName = parts[1];
-            string[] parts2 = fPart.Split('-');
+            string[] hyphenParts = fPart.Split('-');
             bool hasLegalId = false;
-            if (parts2.Length > 1)
+            if (hyphenParts.Length > 1)
             {
                 // Only the text after the last '-' is taken as LegalId, so "Ann-Marie Lee-123"
                 // keeps "Ann-Marie Lee" for the name.
-                LegalId = parts2[parts2.Length - 1];
+                LegalId = hyphenParts[hyphenParts.Length - 1];
                 hasLegalId = true;
             }
-            string tmpNameCompany = parts2[0];
-            for (int i = 1; i < parts2.Length - 1; i++)
-                tmpNameCompany += "-" + parts2[i];
+            string tmpNameCompany = hyphenParts[0];
+            for (int i = 1; i < hyphenParts.Length - 1; i++)
+                tmpNameCompany += "-" + hyphenParts[i];
             int indexOfLastSpace = tmpNameCompany.LastIndexOf(" ");
             if (indexOfLastSpace < 0)
             {

@@ -243,17 +243,17 @@ namespace Document.Signer.API
         {
             // The parameter name is used directly in an XPath expression, so it must be a plain
             // element name.
-            XmlNode componentForLoginNode = _configuration.SelectSingleNode(_rootNodeName + "/" + paramName);
-            if (componentForLoginNode == null)
+            XmlNode paramNode = _configuration.SelectSingleNode(_rootNodeName + "/" + paramName);
+            if (paramNode == null)
             {
                 XmlNode node = _configuration.CreateElement(paramName);
                 _configuration.SelectSingleNode(_rootNodeName).AppendChild(node);
-                componentForLoginNode = node;
+                paramNode = node;
             }
 
             // A null text still creates the node but leaves its content untouched.
             if (text != null)
-                componentForLoginNode.InnerText = text;
+                paramNode.InnerText = text;
         }
 
         public string GetParameter(string param)

@@ -10,7 +10,7 @@ namespace Document.Signer.API
 	{
 		private IntPtr data = IntPtr.Zero;
 		private System.Type structType;
-		private bool gcHandle = false;
+		private bool asHandle = false;
 		private bool marshalled = false;
 		private System.Runtime.InteropServices.GCHandle gc;
 
@@ -18,12 +18,12 @@ namespace Document.Signer.API
 		{
 			// In handle mode this is the handle value, not the object's address, so it can be
 			// turned back only through GCHandle.FromIntPtr.
-			get { return gcHandle ? GCHandle.ToIntPtr(gc) : data; }
+			get { return asHandle ? GCHandle.ToIntPtr(gc) : data; }
 		}
 
 		public object GetStructure()
 		{
-			return gcHandle ? gc.Target : Marshal.PtrToStructure(data, structType);
+			return asHandle ? gc.Target : Marshal.PtrToStructure(data, structType);
 		}
 
 		public ManagedStructPointer(byte[] bytes, System.Type structType)
@@ -48,17 +48,17 @@ namespace Document.Signer.API
 
 		public static ManagedStructPointer CreateAsHandle(object obj)
 		{
-			ManagedStructPointer bf = new ManagedStructPointer();
-			bf.gcHandle = true;
+			ManagedStructPointer result = new ManagedStructPointer();
+			result.asHandle = true;
 			// A weak handle does not keep obj alive, so Target can become null once no other
 			// reference exists.
-			bf.gc = GCHandle.Alloc(obj, GCHandleType.Weak);
-			return bf;
+			result.gc = GCHandle.Alloc(obj, GCHandleType.Weak);
+			return result;
 		}
 
 		~ManagedStructPointer()
 		{
-			if (!gcHandle)
+			if (!asHandle)
 			{
 				// Frees memory the marshalled fields point to before releasing the block itself; fields
 				// copied in as bytes point to memory this object does not own.

@@ -194,7 +194,7 @@ namespace Document.Signer.API {
 
                 // User type 1 is the normal user in PKCS#11; the PIN is sent as UTF-8 bytes, so
                 // the byte length can exceed pin.Length.
-                int retVal = _pkcs11Lib.C_Login(_session, 1, pPin, (uint)pPin.Length);
+                int retVal = _pkcs11Lib.C_Login(_session, PKCS11Constants.CKU_USER, pPin, (uint)pPin.Length);
                 if (retVal != (int)Constants.Return.CKR_OK && retVal != (int)Constants.Return.CKR_USER_ALREADY_LOGGED_IN)
                     throw new Exception(Strings.PKCS11Manager_ChangePin_ErrorLogin);
 
@@ -236,7 +236,7 @@ namespace Document.Signer.API {
 
                 // C_SetPIN in PKCS#11 acts on the user that is logged in, so the user login must
                 // come first.
-                int retVal = _pkcs11Lib.C_Login(_session, 1, pOldPin, (uint)pOldPin.Length);
+                int retVal = _pkcs11Lib.C_Login(_session, PKCS11Constants.CKU_USER, pOldPin, (uint)pOldPin.Length);
                 if (retVal != (int)Constants.Return.CKR_OK && retVal != (int)Constants.Return.CKR_USER_ALREADY_LOGGED_IN)
                     throw new Exception(Strings.PKCS11Manager_ChangePin_ErrorLogin);
 
@@ -270,7 +270,7 @@ namespace Document.Signer.API {
 
                 // User type 0 is the Security Officer, so C_SetPIN below changes the PUK rather
                 // than the user PIN. No length check is applied to either PUK.
-                int retVal = _pkcs11Lib.C_Login(_session, 0, pOldPin, (uint)pOldPin.Length);
+                int retVal = _pkcs11Lib.C_Login(_session, PKCS11Constants.CKU_SO, pOldPin, (uint)pOldPin.Length);
                 if (retVal != (int)Constants.Return.CKR_OK && retVal != (int)Constants.Return.CKR_USER_ALREADY_LOGGED_IN)
                     throw new Exception(Strings.PKCS11Manager_ChangePuk_ErrorLogin);
 
@@ -319,7 +319,7 @@ namespace Document.Signer.API {
                     // get the list length
                     uint count = 0;
                     // tokenPresent 1 counts only slots with a card inserted, 0 counts all slots.
-                    retVal = _pkcs11Lib.C_GetSlotList(onlyWithCardPresent ? (byte)1 : (byte)0, IntPtr.Zero, ref count);
+                    retVal = _pkcs11Lib.C_GetSlotList(onlyWithCardPresent ? PKCS11Constants.CK_TRUE : PKCS11Constants.CK_FALSE, IntPtr.Zero, ref count);
                     if (retVal != 0)
                         break;
 
@@ -327,7 +327,7 @@ namespace Document.Signer.API {
                     ManagedPointer mpSlots = new ManagedPointer((int)count, typeof(Int32));
                     // count is passed by ref and may be updated here, and Marshal.Copy below uses
                     // the updated value.
-                    retVal = _pkcs11Lib.C_GetSlotList(onlyWithCardPresent ? (byte)1 : (byte)0, mpSlots.Pointer, ref count);
+                    retVal = _pkcs11Lib.C_GetSlotList(onlyWithCardPresent ? PKCS11Constants.CK_TRUE : PKCS11Constants.CK_FALSE, mpSlots.Pointer, ref count);
                     if (retVal != 0)
                         break;
 
@@ -379,13 +379,13 @@ namespace Document.Signer.API {
                     uint count = 0;
                     // All slots are listed, with or without a card, so a reader can be matched
                     // even when it is empty.
-                    retVal = _pkcs11Lib.C_GetSlotList(0, IntPtr.Zero, ref count);
+                    retVal = _pkcs11Lib.C_GetSlotList(PKCS11Constants.CK_FALSE, IntPtr.Zero, ref count);
                     if (retVal != 0)
                         break;
 
                     // get the slot indices
                     ManagedPointer mpSlots = new ManagedPointer((int)count, typeof(Int32));
-                    retVal = _pkcs11Lib.C_GetSlotList(0, mpSlots.Pointer, ref count);
+                    retVal = _pkcs11Lib.C_GetSlotList(PKCS11Constants.CK_FALSE, mpSlots.Pointer, ref count);
                     if (retVal != 0)
                         break;
 
@@ -496,13 +496,13 @@ namespace Document.Signer.API {
 
                     // get the list length
                     uint count = 0;
-                    retVal = _pkcs11Lib.C_GetSlotList(0, IntPtr.Zero, ref count);
+                    retVal = _pkcs11Lib.C_GetSlotList(PKCS11Constants.CK_FALSE, IntPtr.Zero, ref count);
                     if (retVal != 0)
                         break;
 
                     // get the slot indices
                     ManagedPointer mpSlots = new ManagedPointer((int)count, typeof(Int32));
-                    retVal = _pkcs11Lib.C_GetSlotList(0, mpSlots.Pointer, ref count);
+                    retVal = _pkcs11Lib.C_GetSlotList(PKCS11Constants.CK_FALSE, mpSlots.Pointer, ref count);
                     if (retVal != 0)
                         break;
 
@@ -624,7 +624,7 @@ namespace Document.Signer.API {
                 byte[] pNewPin = Encoding.UTF8.GetBytes(newPin);
 
                 // use Security Officer login
-                int retVal = _pkcs11Lib.C_Login(_session, 0, pPuk, (uint)pPuk.Length);
+                int retVal = _pkcs11Lib.C_Login(_session, PKCS11Constants.CKU_SO, pPuk, (uint)pPuk.Length);
                 if (retVal != (int)Constants.Return.CKR_OK && retVal != (int)Constants.Return.CKR_USER_ALREADY_LOGGED_IN)
                     throw new Exception(Strings.PKCS11Manager_UnblockCard_ErrorLogin);
 
@@ -690,7 +690,7 @@ namespace Document.Signer.API {
             uint count = 0;
             // tokenPresent 1 counts only slots holding a card, so count is the number of inserted
             // tokens.
-            int retVal = pkcs11Lib.C_GetSlotList((byte)1, IntPtr.Zero, ref count);
+            int retVal = pkcs11Lib.C_GetSlotList(PKCS11Constants.CK_TRUE, IntPtr.Zero, ref count);
             if (retVal != 0)
                 throw new Exception(Strings.PKCS11Manager_GetUniqueSlotWithToken_ErrorGetSlotList_General);
 
@@ -704,7 +704,7 @@ namespace Document.Signer.API {
             // card is inserted between the two calls, the second call can fail because the buffer
             // is too small.
             ManagedPointer mpSlot = new ManagedPointer(1, typeof(Int32));
-            retVal = pkcs11Lib.C_GetSlotList((byte)1, mpSlot.Pointer, ref count);
+            retVal = pkcs11Lib.C_GetSlotList(PKCS11Constants.CK_TRUE, mpSlot.Pointer, ref count);
             if (retVal != 0)
                 throw new Exception(Strings.PKCS11Manager_GetUniqueSlotWithToken_ErrorGetSlotList_General);
             
@@ -732,15 +732,15 @@ namespace Document.Signer.API {
 
             // The flags are tested from most to least severe, so a locked PIN reports 0 even if
             // the other bits are also set.
-            if ((tokenInfo.flags & 0x00040000u) != 0) {
+            if ((tokenInfo.flags & PKCS11Constants.CKF_USER_PIN_LOCKED) != 0) {
                 // user PIN locked
                 _pinRetries = 0;
             }
-            else if ((tokenInfo.flags & 0x00020000u) != 0) {
+            else if ((tokenInfo.flags & PKCS11Constants.CKF_USER_PIN_FINAL_TRY) != 0) {
                 // final try left
                 _pinRetries = 1;
             }
-            else if ((tokenInfo.flags & 0x00010000u) != 0) {
+            else if ((tokenInfo.flags & PKCS11Constants.CKF_USER_PIN_COUNT_LOW) != 0) {
                 // tries left count is low
                 _pinRetries = 2;
             }

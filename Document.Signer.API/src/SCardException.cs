@@ -73,7 +73,7 @@ namespace Document.Signer.API
         internal static void RaiseWin32ResponseCode(uint rc)
         {
             // Zero means success, so nothing is raised.
-            if (rc == 0)
+            if (rc == Winscard.SCARD_S_SUCCESS)
                 return;
             // Codes whose high word is 0x8010 belong to the smart-card facility; the low word
             // becomes the response code, e.g. 0x80100002 gives 2.

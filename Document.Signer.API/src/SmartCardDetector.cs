@@ -160,13 +160,11 @@ namespace Document.Signer.API
             }
             set
             {
-                SmartCardReader newReader;
-
                 // Each element must be a string; any other type throws InvalidCastException.
                 // Existing entries are not cleared here.
-                foreach (string read in value)
+                foreach (string readerName in value)
                 {
-                    newReader = new SmartCardReader(this, read);
+                    new SmartCardReader(this, readerName);
                 }
             }
         }

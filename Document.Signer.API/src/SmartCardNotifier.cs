@@ -85,8 +85,8 @@ namespace Document.Signer.API
 							{
 								// creating instance of CardRecognizer object
 								//      calling ResolveCardType method resolving card type
-								CardRecognizer cardType = new CardRecognizer();
-								reader.SmartCard.CardType = cardType.ResolveCardType(reader.ATR);
+								CardRecognizer recognizer = new CardRecognizer();
+								reader.SmartCard.CardType = recognizer.ResolveCardType(reader.ATR);
 							}
 							reader.ResolveReaderState(scStateInfo[i].nEventState);
 						}

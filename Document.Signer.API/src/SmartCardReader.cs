@@ -139,9 +139,9 @@ namespace Document.Signer.API
 				// pass.
 				if (ReaderState == ESmartCardReaderState.CardIn)
 				{
-					_cardInUse = ((state & (int)SmartCardStates.InUse) != 0);
-					_cardMute = ((state & (int)SmartCardStates.Mute) != 0);
-					_cardExclusive = ((state & (int)SmartCardStates.Exclusive) != 0);
+					_cardInUse = ((state & (uint)SmartCardStates.InUse) != 0);
+					_cardMute = ((state & (uint)SmartCardStates.Mute) != 0);
+					_cardExclusive = ((state & (uint)SmartCardStates.Exclusive) != 0);
 					_cardAvailable = !_cardInUse && !_cardMute && !_cardExclusive;
 				}
 				ReaderState = ESmartCardReaderState.CardIn;

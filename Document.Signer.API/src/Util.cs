@@ -52,7 +52,7 @@ namespace Document.Signer.API
 
                 = new Structures.CK_ATTRIBUTE[1];
             // CKA_CERTIFICATE_TYPE = CKC_X_509
-            cka[0] = Structures.CreateAttribute(128u, new int[] { 0 });
+            cka[0] = Structures.CreateAttribute(PKCS11Constants.CKA_CERTIFICATE_TYPE, new int[] { 0 });
             int ret = _lib.C_FindObjectsInit(session, cka, (uint)cka.Length);
             if (ret != Constants.CKR_OK)
             {
@@ -72,11 +72,11 @@ namespace Document.Signer.API
 
             while (ret == Constants.CKR_OK && realObjectCount != 0)
             {
-                Structures.CK_ATTRIBUTE Atr;
-                Atr = Structures.CreateAttribute(Constants.CKA_VALUE);
+                Structures.CK_ATTRIBUTE valueAttribute;
+                valueAttribute = Structures.CreateAttribute(Constants.CKA_VALUE);
 
-                ret = _lib.C_GetAttributeValue(session, objectRef, ref Atr, 1);
-                if (ret != Constants.CKR_OK || Atr.ulValueLen == Constants.CK_UNAVAILABLE_INFORMATION)
+                ret = _lib.C_GetAttributeValue(session, objectRef, ref valueAttribute, 1);
+                if (ret != Constants.CKR_OK || valueAttribute.ulValueLen == Constants.CK_UNAVAILABLE_INFORMATION)
                 {
                     if (ret == Constants.CKR_ATTRIBUTE_TYPE_INVALID || ret == Constants.CKR_ATTRIBUTE_VALUE_INVALID)
                     {
@@ -86,12 +86,12 @@ namespace Document.Signer.API
                     throw new Exception(Strings.Util_ListCertificates_ExceptionGetAttributeValue);
                 }
 
-                int size = (int)Atr.ulValueLen;
+                int size = (int)valueAttribute.ulValueLen;
                 ManagedPointer polje = new ManagedPointer(size, typeof(Byte));
-                Atr.pValue = polje.Pointer;
+                valueAttribute.pValue = polje.Pointer;
 
-                ret = _lib.C_GetAttributeValue(session, objectRef, ref Atr, 1);
-                if (ret != Constants.CKR_OK || Atr.ulValueLen == Constants.CK_UNAVAILABLE_INFORMATION)
+                ret = _lib.C_GetAttributeValue(session, objectRef, ref valueAttribute, 1);
+                if (ret != Constants.CKR_OK || valueAttribute.ulValueLen == Constants.CK_UNAVAILABLE_INFORMATION)
                 {
                     _lib.C_CloseSession(session);
                     throw new Exception(Strings.Util_ListCertificates_ExceptionGetAttributeValue);
@@ -221,14 +221,14 @@ namespace Document.Signer.API
 
                 while (true)
                 {
-                    ret = _lib.C_GetSlotList(0, IntPtr.Zero, ref slotCount);
+                    ret = _lib.C_GetSlotList(PKCS11Constants.CK_FALSE, IntPtr.Zero, ref slotCount);
 
                     if (ret != Constants.CKR_OK)
                         break;
 
                     ManagedPointer ptrSlot = new ManagedPointer((int)slotCount, typeof(Int32));
 
-                    ret = _lib.C_GetSlotList(0, ptrSlot.Pointer, ref slotCount);
+                    ret = _lib.C_GetSlotList(PKCS11Constants.CK_FALSE, ptrSlot.Pointer, ref slotCount);
 
                     Debug.WriteLine(string.Format(Strings.Util_OpenSession_RVGetSlotList_Second, slotCount.ToString()));
 
@@ -427,14 +427,12 @@ namespace Document.Signer.API
 
         public static string GetWin32ErrorMessage()
         {
-            Win32Exception exception = new Win32Exception(Marshal.GetLastWin32Error());
-            return exception.Message;
+            return new Win32Exception(Marshal.GetLastWin32Error()).Message;
         }
 
         public static string GetWin32ErrorMessage(int error)
         {
-            Win32Exception exception = new Win32Exception(error);
-            return exception.Message;
+            return new Win32Exception(error).Message;
         }
 
         public static string GetWin32ErrorMessage(uint error)

@@ -725,14 +725,14 @@ namespace Document.Signer.API.PDF
         {
             
             TElMemoryCertStorage cs = null;
-            TElWinCertStorage _systemStore_sign = new TElWinCertStorage();
-            _systemStore_sign.SystemStores.Clear();
-            _systemStore_sign.SystemStores.Add("MY");
+            TElWinCertStorage myStore = new TElWinCertStorage();
+            myStore.SystemStores.Clear();
+            myStore.SystemStores.Add("MY");
 
             
 
             for (int cr_Idx = 0; 
-                cr_Idx < _systemStore_sign.Count; 
+                cr_Idx < myStore.Count; 
                 cr_Idx ++)
             {
                 TElX509Certificate cert_tmp = new TElX509Certificate();
@@ -741,7 +741,7 @@ namespace Document.Signer.API.PDF
                 {
                     // Each entry is converted for comparison. Entries that throw during conversion
                     // or comparison are skipped by the catch and the loop goes on.
-                    cert_tmp = _systemStore_sign.get_Certificates(cr_Idx);
+                    cert_tmp = myStore.get_Certificates(cr_Idx);
 
                     X509Certificate2 crt_ = cert_tmp.ToX509Certificate2(false);
 
@@ -857,14 +857,14 @@ namespace Document.Signer.API.PDF
 
         private void XAdESSigner_OnStoreOCSPResponse(object Sender, TElOCSPResponse OCSPResponse, ref string URI) {
             byte[] data = null;
-            int offset = 0;
+            int size = 0;
 
-            // The first Save call only reports the needed size in offset. The buffer is then
+            // The first Save call only reports the needed size. The buffer is then
             // allocated to that size and the second call fills it.
-            OCSPResponse.Save(ref data, 0, ref offset);
-            data = new byte[offset];
+            OCSPResponse.Save(ref data, 0, ref size);
+            data = new byte[size];
 
-            OCSPResponse.Save(ref data, 0, ref offset);
+            OCSPResponse.Save(ref data, 0, ref size);
 
             URI = string.Format("ocsp-{0}.{1}", SBRandom.__Global.SBRndGenerate(0), "ocsp");
             File.WriteAllBytes(Path.Combine(Path.GetDirectoryName(_outFilePath), URI), data);
@@ -918,7 +918,7 @@ namespace Document.Signer.API.PDF
             StartTagWhitespace += s;
             if (Element.FirstChild != null) {
                 bool found = false;
-                for (TElXMLDOMNode child = ((TElXMLDOMNode)Element).FirstChild; child != null; child = child.NextSibling) {
+                for (TElXMLDOMNode child = Element.FirstChild; child != null; child = child.NextSibling) {
                     // The end tag goes on its own line only when the element has a child element
                     // (NodeType 1). Text-only elements stay on one line.
                     if (child.NodeType == 1) {
@@ -969,11 +969,11 @@ namespace Document.Signer.API.PDF
         /// </summary>
         private ResultCode SetCertificatePKCS11Storage(string pin, string library)
         {
-            TElPKCS11CryptoProvider m_PKCS11_CryptoProvider = new TElPKCS11CryptoProvider();
+            TElPKCS11CryptoProvider cryptoProvider = new TElPKCS11CryptoProvider();
 
             _certPKCS11Storage = new TElPKCS11CertStorage();
 
-            _certPKCS11Storage.CryptoProvider = m_PKCS11_CryptoProvider;
+            _certPKCS11Storage.CryptoProvider = cryptoProvider;
 
             try
             {
@@ -994,7 +994,7 @@ namespace Document.Signer.API.PDF
             if (cnt <= 0)
             {
                 _certPKCS11Storage.Close();
-                m_PKCS11_CryptoProvider.Dispose();
+                cryptoProvider.Dispose();
                 _certPKCS11Storage.Dispose();
                 return ResultCode.ReaderNotExist;
             }
@@ -1021,7 +1021,7 @@ namespace Document.Signer.API.PDF
                         if (activeSlotID >= 0)
                         {
                             _certPKCS11Storage.Close();
-                            m_PKCS11_CryptoProvider.Dispose();
+                            cryptoProvider.Dispose();
                             _certPKCS11Storage.Dispose();
                             TraceLogger.Log("Error - more than one reader with connected cards on library: " + library);
                             return ResultCode.MoreThanOneReader;
@@ -1040,19 +1040,19 @@ namespace Document.Signer.API.PDF
 
 
             //open session
-            TElPKCS11SessionInfo si2;
+            TElPKCS11SessionInfo sessionInfo;
 
             try
             {
                 // The true argument is passed through to OpenSession. Login and certificate
                 // listing below run on this session.
-                si2 = _certPKCS11Storage.OpenSession(activeSlotID, true);
+                sessionInfo = _certPKCS11Storage.OpenSession(activeSlotID, true);
             }
             catch (Exception ex)
             {
                 TraceLogger.LogException("Open session.", ex);
                 _certPKCS11Storage.Close();
-                m_PKCS11_CryptoProvider.Dispose();
+                cryptoProvider.Dispose();
                 _certPKCS11Storage.Dispose();
 
                 return ResultCode.OpenSession_Exception;
@@ -1063,13 +1063,13 @@ namespace Document.Signer.API.PDF
             {
                 // Logs in on the opened session with the caller's PIN. The first argument is
                 // passed to Login exactly as written here.
-                si2.Login(1, pin);
+                sessionInfo.Login(1, pin);
             }
             catch (EElPKCS11Error epkcs) {
                 TraceLogger.LogException("Login to smart card.", epkcs);
 
                 _certPKCS11Storage.Close();
-                m_PKCS11_CryptoProvider.Dispose();
+                cryptoProvider.Dispose();
                 _certPKCS11Storage.Dispose();
 
                 // Codes follow the table in GetPKCS11ErrorNameByCode. Only 164 (CKR_PIN_LOCKED)
@@ -1093,7 +1093,7 @@ namespace Document.Signer.API.PDF
             {
                 TraceLogger.LogException("Login to smart card.", ex);
                 _certPKCS11Storage.Close();
-                m_PKCS11_CryptoProvider.Dispose();
+                cryptoProvider.Dispose();
                 _certPKCS11Storage.Dispose();
 
                 return ResultCode.Login_Exception;
@@ -1204,7 +1204,7 @@ namespace Document.Signer.API.PDF
                 case 416: return "CKR_MUTEX_BAD";
                 case 417: return "CKR_MUTEX_NOT_LOCKED";
                 case 2147483649: return "CKR_SBPKCS11PROXY_UNHANDLED_EXCEPTION";
-                default: return "#" + SBStrUtils.__Global.IntToStr((long)Code);
+                default: return "#" + SBStrUtils.__Global.IntToStr(Code);
             }
         }
 
@@ -1346,7 +1346,7 @@ namespace Document.Signer.API.PDF
         private List<byte[]> GetCrls(X509Certificate2 cert)
         {
             List<byte[]> crls = new List<byte[]>();
-            string _oid = "";
+            string distributionPoints = "";
             byte[] crl = null;
 
             foreach (X509Extension extension in cert.Extensions)
@@ -1356,14 +1356,14 @@ namespace Document.Signer.API.PDF
                 if (extension.Oid.Value == "2.5.29.31")
                 {
                     AsnEncodedData asndata = new AsnEncodedData(extension.Oid, extension.RawData);
-                    _oid = asndata.Format(false);
+                    distributionPoints = asndata.Format(false);
 
                     // Keeps the text after "Full Name:" in the formatted distribution-points
                     // extension and removes the "URL=" prefixes. The rest is split on commas into
                     // the download addresses.
-                    _oid = _oid.Substring(_oid.IndexOf("Full Name:")+10).Replace("URL=","");
+                    distributionPoints = distributionPoints.Substring(distributionPoints.IndexOf("Full Name:")+10).Replace("URL=","");
 
-                    string[] urls = _oid.Split(',');
+                    string[] urls = distributionPoints.Split(',');
 
                     foreach (string url in urls)
                     {
@@ -1431,7 +1431,7 @@ namespace Document.Signer.API.PDF
 
         public string[] EnumCardReaders(bool onlyWithCardPresent)
         {
-            IntPtr _handle;
+            IntPtr context;
             String retStr;
             UInt32 returnCode;
             UInt32 pcchReaders = 0;
@@ -1442,7 +1442,7 @@ namespace Document.Signer.API.PDF
             try {
                 // Establishes a PC/SC context through the Winscard wrapper. The handle is released
                 // at the end of the try block, and readers are listed and probed against it.
-                returnCode = Winscard.SCardEstablishContext(2, System.IntPtr.Zero, System.IntPtr.Zero, out _handle);
+                returnCode = Winscard.SCardEstablishContext(Winscard.SCARD_SCOPE_SYSTEM, System.IntPtr.Zero, System.IntPtr.Zero, out context);
 
                 IntPtr ptr = IntPtr.Zero;
                 // Sets the length to all ones (UInt32 max). With a null buffer and a ref IntPtr,
@@ -1450,7 +1450,7 @@ namespace Document.Signer.API.PDF
                 // memory belongs to the smart-card subsystem, it is freed with SCardFreeMemory and
                 // not by the managed side.
                 pcchReaders = ~((UInt32)0);
-                returnCode = Winscard.SCardListReaders(_handle, null, ref ptr, ref pcchReaders);
+                returnCode = Winscard.SCardListReaders(context, null, ref ptr, ref pcchReaders);
 
                 if (returnCode != Winscard.SCARD_S_SUCCESS) {
                     // When no reader is attached, the result is an empty array and not null.
@@ -1458,7 +1458,7 @@ namespace Document.Signer.API.PDF
                     // the catch below).
                     if (returnCode == Winscard.SCARD_E_NO_READERS_AVAILABLE)
                     {
-                        Winscard.SCardReleaseContext(_handle);
+                        Winscard.SCardReleaseContext(context);
                         return new string[0];
                     }
                 }
@@ -1470,9 +1470,9 @@ namespace Document.Signer.API.PDF
 
                 // RemoveEmptyEntries drops the empty strings produced by the trailing NUL
                 // terminators, so only real reader names remain.
-                string[] array = retStr.Split(new char[] { '\0' }, StringSplitOptions.RemoveEmptyEntries);
+                string[] readerNames = retStr.Split(new char[] { '\0' }, StringSplitOptions.RemoveEmptyEntries);
 
-                foreach (string reader in array) {
+                foreach (string reader in readerNames) {
 
                     if (reader == null || reader.Length == 0)
                         continue;
@@ -1482,7 +1482,7 @@ namespace Document.Signer.API.PDF
                     // A shared connection using T0 or T1 works as a probe for card presence. If it
                     // succeeds, a card is in the reader. The reader is not locked against other
                     // applications.
-                    returnCode = Winscard.SCardConnect(_handle, reader, Winscard.SCARD_SHARE_SHARED, Winscard.SCARD_PROTOCOL_T0 | Winscard.SCARD_PROTOCOL_T1, 
+                    returnCode = Winscard.SCardConnect(context, reader, Winscard.SCARD_SHARE_SHARED, Winscard.SCARD_PROTOCOL_T0 | Winscard.SCARD_PROTOCOL_T1, 
                     out cardHandle, out protocol);
 
                     // Readers with a card are always listed. Readers without one are listed only
@@ -1502,8 +1502,8 @@ namespace Document.Signer.API.PDF
 
                 // The reader buffer must be freed before the context that allocated it is
                 // released, so these two calls keep this order.
-                returnCode = Winscard.SCardFreeMemory(_handle, ptr);
-                returnCode = Winscard.SCardReleaseContext(_handle);
+                returnCode = Winscard.SCardFreeMemory(context, ptr);
+                returnCode = Winscard.SCardReleaseContext(context);
                 return  (string[])ls.ToArray(typeof(string));
             }
             catch (Exception ex) {
@@ -1565,8 +1565,8 @@ namespace Document.Signer.API.PDF
 
                     if (!signature.WidgetProps.AutoStretchBackground)
                     {
-                        signature.WidgetProps.StretchX = (double)_configPdfSign.backgroundImage.stretchWidth;
-                        signature.WidgetProps.StretchY = (double)_configPdfSign.backgroundImage.stretchHeight;
+                        signature.WidgetProps.StretchX = _configPdfSign.backgroundImage.stretchWidth;
+                        signature.WidgetProps.StretchY = _configPdfSign.backgroundImage.stretchHeight;
                     }
                 }
             }
@@ -1581,9 +1581,9 @@ namespace Document.Signer.API.PDF
             return backgroundImage;
         }
 
-        private string MapSignError(int i)
+        private string MapSignError(int errorCode)
         {
-            switch (i)
+            switch (errorCode)
             {
                 case 721417:
                     {
@@ -1749,20 +1749,20 @@ namespace Document.Signer.API.PDF
             {
                 int datalen = 0;
 
-                byte[] ptr = new byte[0];
+                byte[] outBuf = new byte[0];
 
-                signer.Sign(inBuf, ref ptr, ref datalen, true);
+                signer.Sign(inBuf, ref outBuf, ref datalen, true);
                 // The first Sign call only reports the required length in datalen. The buffer is
                 // sized from it and the second call writes the signed data.
-                ptr = new byte[datalen];
+                outBuf = new byte[datalen];
 
-                int result = signer.Sign(inBuf, ref ptr, ref datalen, true);
+                int result = signer.Sign(inBuf, ref outBuf, ref datalen, true);
                 if (result == 0)
                 {
 
                     try
                     {
-                        WriteDestination(ptr, datalen, outFilePath);
+                        WriteDestination(outBuf, datalen, outFilePath);
                     }
                     catch (Exception ex)
                     {
@@ -1859,15 +1859,15 @@ namespace Document.Signer.API.PDF
             pkc.OutputEncoding = TSBPublicKeyCryptoEncoding.pkeBinary;
             pkc.HashAlgorithm = 28929;
 
-            FileStream _sourceFs = null;
-            FileStream _destFs = null;
+            FileStream sourceFs = null;
+            FileStream destFs = null;
 
             try
             {
-                _sourceFs = new FileStream(inFilePath, FileMode.Open);
-                _destFs = new FileStream(outFilePath, FileMode.Create);
+                sourceFs = new FileStream(inFilePath, FileMode.Open);
+                destFs = new FileStream(outFilePath, FileMode.Create);
 
-                pkc.SignDetached(_sourceFs, _destFs, 0);
+                pkc.SignDetached(sourceFs, destFs, 0);
                 return ResultCode.Ok;
             }
             catch (Exception ex)
@@ -1880,13 +1880,13 @@ namespace Document.Signer.API.PDF
                 pkc.Dispose();
                 _certPKCS11Storage.Close();
 
-                if (_sourceFs != null)
+                if (sourceFs != null)
                 {
-                    _sourceFs.Close();
+                    sourceFs.Close();
                 }
-                if (_destFs != null)
+                if (destFs != null)
                 {
-                    _destFs.Close();
+                    destFs.Close();
                 }
             }
         }
