@@ -322,7 +322,7 @@ namespace Document.Signer.API
 			Enumerations.AlgorithmIdentifier symKeyAlgId = GetSymAlgorithmId();
 			Structures.SimpleBlobHeader hdr = new Structures.SimpleBlobHeader();
 			hdr.blobHeader.bType = (byte)Enumerations.KeyBlobType.SIMPLEBLOB;
-			hdr.blobHeader.bVersion = (byte)Constants.CUR_BLOB_VERSION;
+			hdr.blobHeader.bVersion = Constants.CUR_BLOB_VERSION;
 			hdr.blobHeader.reserved = 0;
 			hdr.blobHeader.aiKeyAlg = (uint)symKeyAlgId;
 			hdr.algid = DEF_PKX_ALGID;
