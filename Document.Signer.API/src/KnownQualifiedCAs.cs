@@ -63,7 +63,7 @@ namespace Document.Signer.API
         readonly string CEPP_SUBJECT_STRING =
       "cn=Posta CA 1,cn=AIA,cn=Public Key Services,cn=Services,cn=Configuration,0.9.2342.19200300.100.1.25=ca,0.9.2342.19200300.100.1.25=posta,0.9.2342.19200300.100.1.25=rs";
         readonly string CEPP_SUBJECT_STRING_NET = "CN=Posta CA 1, CN=AIA, CN=Public Key Services, CN=Services, CN=Configuration, DC=ca, DC=posta, DC=rs";
-        readonly string CEPP_ROO_SUBJECT_STRING_NET = "CN=Posta CA Root, CN=AIA, CN=Public Key Services, CN=Services, CN=Configuration, DC=ca, DC=posta, DC=rs";
+        readonly string CEPP_ROOT_SUBJECT_STRING_NET = "CN=Posta CA Root, CN=AIA, CN=Public Key Services, CN=Services, CN=Configuration, DC=ca, DC=posta, DC=rs";
 
         readonly string PKS_SUBJECT_STRING_ROOT = "CN=PKS CA Root, OU=PKS CA, O=Privredna komora Srbije, C=RS";
         readonly string PKS_SUBJECT_STRING_CLASS1 = "CN=PKS CA Class1 - Kvalifikovani sertifikati, OU=PKS CA, O=Privredna komora Srbije, C=RS";
@@ -135,8 +135,8 @@ namespace Document.Signer.API
             _qualifiedCAParameters.Add(CEPP_SUBJECT_STRING.Replace(" ", "").ToLower(), param);
 
             param =
-              new QualifiedCAParameters(CEPP_ROO_SUBJECT_STRING_NET.Replace(" ", "").ToLower(), policyIdentifiers);
-            _qualifiedCAParameters.Add(CEPP_ROO_SUBJECT_STRING_NET.Replace(" ", "").ToLower(), param);
+              new QualifiedCAParameters(CEPP_ROOT_SUBJECT_STRING_NET.Replace(" ", "").ToLower(), policyIdentifiers);
+            _qualifiedCAParameters.Add(CEPP_ROOT_SUBJECT_STRING_NET.Replace(" ", "").ToLower(), param);
 
             param =
               new QualifiedCAParameters(CEPP_SUBJECT_STRING_NET.Replace(" ", "").ToLower(), policyIdentifiers);

@@ -199,9 +199,9 @@ namespace Document.Signer.API
 
 
             // search for token start with 'cn'
-            foreach (string subjectAattribute in subjectAttributes)
+            foreach (string subjectAttribute in subjectAttributes)
             {
-                token = subjectAattribute.Trim();
+                token = subjectAttribute.Trim();
 
                 if (token.StartsWith("cn", StringComparison.InvariantCultureIgnoreCase))
                 {
