@@ -316,9 +316,9 @@ namespace Document.Signer.API
             // The provider type goes through its string form, so a value not defined in
             // ProviderType makes Enum.Parse throw.
             Enumerations.ProviderType provType = (Enumerations.ProviderType)Enum.Parse(typeof(Enumerations.ProviderType), keyInfo.dwProvType.ToString());
-            // Flag bit 32 in the key provider info marks a machine key set; otherwise the key is
-            // taken as the current user's.
-            EKeyDomain keyDomain = ((keyInfo.dwFlags & (int)Enumerations.KeySetFlags.CRYPT_MACHINE_KEYSET) == (int)Enumerations.KeySetFlags.CRYPT_MACHINE_KEYSET)
+            // The machine key set flag in the key provider info marks a machine key; otherwise the
+            // key is taken as the current user's.
+            EKeyDomain keyDomain = ((keyInfo.dwFlags & (int)Enumerations.KeySetFlags.CRYPT_MACHINE_KEYSET) != 0)
                                                 ? EKeyDomain.kdLocalMachine
                                                 : EKeyDomain.kdCurrentUser;
 
